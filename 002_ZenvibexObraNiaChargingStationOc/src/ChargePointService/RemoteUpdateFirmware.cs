@@ -34,11 +34,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService
         /// <summary>
         /// Time, when charging station should retrieve firmware file
         /// </summary>
-        [System.Xml.Serialization.XmlElement("retreiveDate")]
+        [System.Xml.Serialization.XmlElement("retrieveDate")]
         public DateTime RetreiveDate
         {
-            // The element name "retreiveDate" must match the wire name exactly; correcting the
-            // spelling would stop this value from binding. If absent, it is DateTime.MinValue.
+            // Bound to the OCPP element "retrieveDate". If absent, it is DateTime.MinValue.
             get;
             set;
         }
