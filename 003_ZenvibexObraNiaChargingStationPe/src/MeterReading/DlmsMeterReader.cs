@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Common.Utils;
 using MeterCommon;
 using MeterCommon.Connection;
 using MeterCommon.Dlms.States.Requests.Attributes;

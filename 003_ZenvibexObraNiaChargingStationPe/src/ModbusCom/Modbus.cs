@@ -18,6 +18,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
 
         private const int MinCallDelay = 100; //this is the minimum between 2 reads
 
+        /// <summary>
+        /// Modbus function codes sent by name.
+        /// </summary>
+        public enum FunctionCodes : byte
+        {
+            Read_Holding_Registers = 3
+        }
+
+        /// <summary>
+        /// Function code 4, read input registers.
+        /// </summary>
+        public const byte MBFUNC_READ_INPUT_REGISTERS = 4;
+
         class Stats {
             public int Attempts = 0;
             public int Timeouts = 0;

@@ -5,6 +5,9 @@ using OpenNETCF.IO.Serial;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using System.Reflection;
 using Microsoft.Win32.SafeHandles;
+using Parity = System.IO.Ports.Parity;
+using StopBits = System.IO.Ports.StopBits;
+using Port = OpenNETCF.IO.Serial.Port;
 
 namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
 {
