@@ -1,0 +1,36 @@
+#!/usr/bin/env bash
+# Starts the charging station on this machine with its stand-ins: bash start.sh [ServiceStarter args]
+# (e.g. "bash start.sh 50", the launch number the OS passes). The run folder (RUN_DIR, default ./run)
+# holds the station's files as NANDFlash on the device does, the registry, the LCD (LCD.txt), the
+# logs, and the links COM1 (Modbus bus) and COM2 (RFID reader) to pseudo-terminals whose other ends
+# the device stand-ins hold. SKIP_BUILD=1 skips the build. Stops what it started when ServiceStarter ends.
+set -e
+top=$(cd "$(dirname "$0")" && pwd)
+run=$(mkdir -p "${RUN_DIR:-$top/run}" && cd "${RUN_DIR:-$top/run}" && pwd)
+[ -n "$SKIP_BUILD" ] || dotnet build -nologo -v q "$top/Zenvibex.ObraNia.ChargingStation.slnx" >&2
+# The programs are copied anew; the station's files (NANDFlash) only when the run folder has none yet.
+for d in "$top"/004_*/bin/Debug/net48 "$top"/stubs/Devices/bin/Debug/net48 "$top"/examples/*/bin/Debug/net48; do
+  if [ -d "$d" ]; then find "$d" -mindepth 1 -maxdepth 1 ! -name NANDFlash -exec cp -r {} "$run"/ \; ; fi
+done
+[ -d "$run/NANDFlash" ] || cp -r "$top"/004_*/NANDFlash "$run"/
+[ -f "$run/libcoredll.so" ] || gcc -shared -fPIC -o "$run/libcoredll.so" "$top/stubs/coredll/coredll.c"
+[ -f "$run/ptyshim.so" ] || gcc -shared -fPIC -o "$run/ptyshim.so" "$top/stubs/ptyshim/ptyshim.c" -ldl
+# The device's built-in drivers key, which every Windows CE image has.
+mkdir -p "$run/registry/LocalMachine/drivers/builtin"
+cd "$run"
+export MONO_REGISTRY_PATH="$run/registry" HOME="$run" LD_LIBRARY_PATH="$run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+pids=()
+stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
+trap stop EXIT
+for link in COM1:modbus COM2:rfid; do
+  rm -f "${link%%:*}" "${link##*:}-dev"
+  socat pty,raw,echo=0,link="${link%%:*}" pty,raw,echo=0,link="${link##*:}-dev" & pids+=($!)
+done
+for f in COM1 COM2 modbus-dev rfid-dev; do while [ ! -e "$f" ]; do sleep 0.1; done; done
+export LD_PRELOAD="$run/ptyshim.so"
+mono Devices.exe modbus modbus-dev > modbus.log 2>&1 & pids+=($!)
+mono Devices.exe rfid rfid-dev > rfid.log 2>&1 & pids+=($!)
+set +e
+mono ServiceStarter.exe "$@"
+rc=$?
+exit $rc
