@@ -30,6 +30,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
         private Object _lockPinList = new Object();
 
         private bool _isTimerTickExecuting = false;
+        /// <summary>
+        /// Set when a shutdown pin has fired: Timer_Tick then leaves the timer disarmed until Start.
+        /// </summary>
+        private bool _shutDownRead = false;
         private object _lockIsTimerTickExecuting = new object();
 
 
@@ -118,6 +122,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
         {
             // Starts polling at once and repeats every TimerInterval. After the first tick,
             // Timer_Tick switches the timer to one-shot.
+            _shutDownRead = false;
             _listenerTimer.Change(0, TimerInterval);
             _log.Info("PinListener Timer Started");
         }
@@ -149,8 +154,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
             finally
             {
                 // Re-arms as one-shot, so the 300 ms gap counts from the end of this pass rather
-                // than from its start.
-                _listenerTimer.Change(TimerInterval, Timeout.Infinite); //Keep calling Timer_Tick in TimerInterval ms
+                // than from its start; not after a shutdown pin has fired.
+                if (!_shutDownRead)
+                    _listenerTimer.Change(TimerInterval, Timeout.Infinite); //Keep calling Timer_Tick in TimerInterval ms
             }
         }
 
@@ -199,9 +205,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
                                     pinData.NewValueHoldingCycles = 0;
                                     if (pinData.ShutDownOnRead)
                                     {
-                                        // For shutdown pins the timer is disarmed and the handler
-                                        // runs on this thread, inside the lock, before the pass
-                                        // continues.
+                                        // For shutdown pins the timer is disarmed and stays so, and
+                                        // the handler runs on this thread, inside the lock, before
+                                        // the pass continues.
+                                        _shutDownRead = true;
                                         _listenerTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                         pinData.MethodToCall(pinValue);
                                     }

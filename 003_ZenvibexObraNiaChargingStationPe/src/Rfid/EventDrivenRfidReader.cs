@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Common.Utils;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.Sound;
 
 namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
@@ -244,8 +243,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
 				if (!portOpen)
 				{
 					_log.Error("Could not open port COM2");
-					// Returning here leaves the state at StartingListening; a later
-					// RetryStartListening only logs and postpones while in that state.
+					// Back to NotListening, so a later RetryStartListening tries again.
+					_myState = RfidReaderState.NotListening;
 					return false;
 				}
 
@@ -274,12 +273,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
 			{
 				_log.Info("EventDrivenRfidReader.StopListening reason: {0} with _myState: {1}", reason, _myState);
 
-				// The state stays StoppingListening after this method; StartListeningPrivate
-				// accepts only NotListening.
+				// StoppingListening while the port closes, then NotListening, so StartListening
+				// can listen again; a pending retry is cancelled.
 				_myState = RfidReaderState.StoppingListening;
+				if (_restartListeningTimer != null)
+					_restartListeningTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 				_rfidPort.StopListeningForTag();
                 _rfidPort.Close();
+				_myState = RfidReaderState.NotListening;
 
 				_log.Info("EventDrivenRfidReader.StopListening complete.");
 			}
@@ -558,8 +560,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     _rfidPort.Close();
 
                     // Listening restarts from the finally block even after an early return.
-                    // StopListening left the state at StoppingListening, so that restart is
-                    // refused and only schedules a retry.
                     if (wasListening) StartListening("Write key to EPROM");
                 }
 

@@ -125,6 +125,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                 try
                 {
                     _port.Open();
+                    SerialPortEvents.Watch(_port);
 
                     // Both buffers are emptied right after opening so that bytes left over from
                     // before cannot be taken as the start of the first reply.

@@ -119,6 +119,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
             {
 
                 _port.Open();
+                SerialPortEvents.Watch(_port);
                 _port.ErrorReceived += new SerialErrorReceivedEventHandler(_port_ErrorReceived);
                 _port.PinChanged += new SerialPinChangedEventHandler(_port_PinChanged);
                 // Drops bytes left over from before opening so they are not parsed as a reply.
@@ -169,8 +170,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
         private object _lockStartListening = new object();
         /// <summary>
         /// IsListening is set before the port opens, so a repeated or concurrent call returns true
-        /// at once. Failures after that point are reported through ErrorOccurred and clear
-        /// IsListening, but the method still returns true.
+        /// at once. Failures after that point are reported through ErrorOccurred, clear
+        /// IsListening and return false.
         /// </summary>
         public bool StartListening(string reason)
         {
@@ -214,6 +215,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                         IsListening = false;
 
                         OnErrorOccurred(exc);
+                        return false;
                     }
                 }
                 catch (Exception exc)
