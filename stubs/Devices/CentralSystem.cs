@@ -4,7 +4,8 @@
 // It answers from what it receives: boot notifications accepted with its time and heartbeat interval,
 // the id tags it was started with accepted (others invalid), a new id per started transaction, data
 // transfers accepted for the vendors that booted, clearing profiles accepted for connectors it has
-// heard of, its time to heartbeats, empty replies to the notifications, and a SOAP fault otherwise.
+// heard of, its time to heartbeats, empty replies to the notifications, and a SOAP fault to a request
+// without a chargeBoxIdentity or with an action it does not know.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -88,16 +89,17 @@ namespace Devices
             string action = wsa ? header["Action", Wsa].InnerText : (ctx.Request.Headers["SOAPAction"] ?? "").Trim('"');
             string box = header != null && header["chargeBoxIdentity", Cs] != null ? header["chargeBoxIdentity", Cs].InnerText : "";
 
-            string reply = Answer(action, box, body);
-            Console.WriteLine("{0:HH:mm:ss} {1} {2}: {3}", DateTime.Now, box, action, reply ?? "fault");
+            string reply = box == "" ? null : Answer(action, box, body);
+            string error = box == "" ? "No chargeBoxIdentity" : "Unknown action " + action;
+            Console.WriteLine("{0:HH:mm:ss} {1} {2}: {3}", DateTime.Now, box, action, reply ?? error);
             string replyAction = action + "Response";
             if (reply == null)
             {
                 ctx.Response.StatusCode = 500;
                 replyAction = Wsa + "/soap/fault";
                 reply = soap == Soap12
-                    ? "<s:Fault><s:Code><s:Value>s:Sender</s:Value></s:Code><s:Reason><s:Text xml:lang=\"en\">Unknown action " + SecurityElement.Escape(action) + "</s:Text></s:Reason></s:Fault>"
-                    : "<s:Fault><faultcode>s:Client</faultcode><faultstring>Unknown action " + SecurityElement.Escape(action) + "</faultstring></s:Fault>";
+                    ? "<s:Fault><s:Code><s:Value>s:Sender</s:Value></s:Code><s:Reason><s:Text xml:lang=\"en\">" + SecurityElement.Escape(error) + "</s:Text></s:Reason></s:Fault>"
+                    : "<s:Fault><faultcode>s:Client</faultcode><faultstring>" + SecurityElement.Escape(error) + "</faultstring></s:Fault>";
             }
             string headers = "";
             if (wsa)
