@@ -11,27 +11,26 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
         public ServerState()
         {
             this.MeterInfo = new MeterInfoType();
-            // With Multiplier 1 the scaled value is 240 * 10^1, so a reader of Multiplier and
-            // Value gets 2400 V, not 240 V.
+            // The value is Value * 10^Multiplier, so Multiplier 0 gives 240 V.
             this.EvseMaxVoltage = new PhysicalValueType()
             {
-                Multiplier = 1,
+                Multiplier = 0,
                 Value = 240,
                 Unit = unitSymbolType.V,
                 UnitSpecified = true
             };
-            // Same scaling: 120 with Multiplier 1 gives 1200 A.
+            // Same scaling: 120 with Multiplier 0 gives 120 A.
             this.EvseMaxCurrent = new PhysicalValueType()
             {
-                Multiplier = 1,
+                Multiplier = 0,
                 Value = 120,
                 Unit = unitSymbolType.A,
                 UnitSpecified = true
             };
-            // Same scaling: 2 with Multiplier 1 gives 20 A.
+            // Same scaling: 2 with Multiplier 0 gives 2 A.
             this.EvseMinCurrent = new PhysicalValueType()
             {
-                Multiplier = 1,
+                Multiplier = 0,
                 Value = 2,
                 Unit = unitSymbolType.A,
                 UnitSpecified = true

@@ -16,11 +16,8 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             {
                 if (_baseDir == "")
                 {
-                    // CodeBase is a URI, so the path is cut at the last backslash and its first
-                    // character is dropped.
-                    string strAssemblyPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
-                    var lastForwardSlashPos = strAssemblyPath.LastIndexOf('\\');
-                    _baseDir = strAssemblyPath.Substring(1, lastForwardSlashPos - 1);
+                    // CodeBase is a file:// URI, so the folder is taken from the assembly's path.
+                    _baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 }
             }
             return _baseDir;
