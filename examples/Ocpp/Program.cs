@@ -46,7 +46,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Examples.Ocpp
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Central system at {0} failed: {1}", url, ex.Message);
+                Console.WriteLine("Central system at {0} failed: {1}: {2}", url, ex.GetType().Name, ex.Message);
                 return 1;
             }
         }
