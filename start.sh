@@ -30,6 +30,8 @@ for f in COM1 COM2 modbus-dev rfid-dev; do while [ ! -e "$f" ]; do sleep 0.1; do
 export LD_PRELOAD="$run/ptyshim.so"
 mono Devices.exe modbus modbus-dev > modbus.log 2>&1 & pids+=($!)
 mono Devices.exe rfid rfid-dev > rfid.log 2>&1 & pids+=($!)
+mono Devices.exe centralsystem 8180 04A1B2C3 > centralsystem.log 2>&1 & pids+=($!)
+until (exec 3<>/dev/tcp/127.0.0.1/8180) 2>/dev/null; do sleep 0.1; done
 set +e
 mono ServiceStarter.exe "$@"
 rc=$?

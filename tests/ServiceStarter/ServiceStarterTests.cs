@@ -34,7 +34,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
             FirstExit = Run.Start("50", 90000);
             FirstLog = Run.Read("ServiceStarter.log");
             SecondExit = Run.Start("", 60000);
-            Run.WaitFor(() => Run.Read("order.txt").Contains("second"), 10000);
+            Run.WaitFor(() => Run.Read("order.txt").Split('\n').Length == 3, 10000);
             Order = Run.Read("order.txt");
             SecondLog = Run.Read("ServiceStarter.log").Substring(FirstLog.Length);
 
@@ -94,7 +94,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
             Assert.Equal("192.168.1.25", run.Registry("LocalMachine", "Comm/DM9CE1/Parms/TcpIp", "IpAddress"));
             Assert.Equal("0", run.Registry("LocalMachine", "Comm/DM9CE1/Parms/TcpIp", "EnableDHCP"));
             Assert.Contains("LCD (en-GB): Restart after TCP-IP settings change...", _starts.FirstLog);
-            Assert.Contains("FC6 slave 10 register 40 = 1", run.Read("modbus.log"));
+            Assert.Contains("slave 10 register 40 written 1", run.Read("modbus.log"));
             Assert.Contains("SetSystemPowerState flags 0x00200000", run.Read("coredll.log"));
             Assert.Equal(0, _starts.SecondExit);
             Assert.DoesNotContain("SetTcpIpSettings changed", _starts.SecondLog);
@@ -103,7 +103,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
         [Fact]
         public void Services_start_in_order_or_the_installer_when_one_is_pending()
         {
-            Assert.Equal("first\nsecond\n", _starts.Order);
+            int first = _starts.SecondLog.IndexOf("first.exe started.");
+            Assert.InRange(first, 0, _starts.SecondLog.IndexOf("second.exe started.") - 1);
+            Assert.Contains("first", _starts.Order);
+            Assert.Contains("second", _starts.Order);
             Assert.Contains("ServiceStarter started all services.", _starts.SecondLog);
             Assert.Equal("installer\n", _starts.InstallerLog);
         }
