@@ -20,7 +20,9 @@ mkdir -p "$run/registry/LocalMachine/drivers/builtin"
 cd "$run"
 export MONO_REGISTRY_PATH="$run/registry" HOME="$run" LD_LIBRARY_PATH="$run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 pids=()
-stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
+station=
+# Stops the stand-ins and, when the start is cut short, the station and the services it started.
+stop() { [ -z "$station" ] || kill -- -"$station" 2>/dev/null; kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
 trap stop EXIT
 for link in COM1:modbus COM2:rfid; do
   rm -f "${link%%:*}" "${link##*:}-dev"
@@ -32,7 +34,11 @@ mono Devices.exe modbus modbus-dev > modbus.log 2>&1 & pids+=($!)
 mono Devices.exe rfid rfid-dev > rfid.log 2>&1 & pids+=($!)
 mono Devices.exe centralsystem 8180 04A1B2C3 > centralsystem.log 2>&1 & pids+=($!)
 until (exec 3<>/dev/tcp/127.0.0.1/8180) 2>/dev/null; do sleep 0.1; done
+# ServiceStarter and the services it starts run in a process group of their own; the stand-ins serve
+# them until the last of them ends.
+setsid mono ServiceStarter.exe "$@" & station=$!
 set +e
-mono ServiceStarter.exe "$@"
+wait $station
 rc=$?
+while pgrep -g "$station" >/dev/null; do sleep 1; done
 exit $rc
