@@ -37,6 +37,8 @@ until (exec 3<>/dev/tcp/127.0.0.1/8180) 2>/dev/null; do sleep 0.1; done
 # ServiceStarter and the services it starts run in a process group of their own; the stand-ins serve
 # them until the last of them ends.
 setsid mono ServiceStarter.exe "$@" & station=$!
+# A car arrives once the charging service listens for it.
+(until (exec 3<>/dev/tcp/127.0.0.1/15118) 2>/dev/null; do sleep 0.5; done; mono Devices.exe ev 15118 > ev.log 2>&1) & pids+=($!)
 set +e
 wait $station
 rc=$?

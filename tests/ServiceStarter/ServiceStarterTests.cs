@@ -23,10 +23,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
 
         public StationStarts()
         {
-            File.WriteAllText(Run.SettingsPath, File.ReadAllText(Run.SettingsPath).Replace(
-                "<ServiceName>Peripherals</ServiceName>\n      <Executable>PeripheralsExample.exe</Executable>\n    </ServiceInfo>",
-                "<ServiceName>First</ServiceName>\n      <Executable>first.exe</Executable>\n    </ServiceInfo>\n" +
-                "    <ServiceInfo>\n      <ServiceName>Second</ServiceName>\n      <Executable>services\\second.exe</Executable>\n    </ServiceInfo>"));
+            string settings = File.ReadAllText(Run.SettingsPath);
+            File.WriteAllText(Run.SettingsPath, settings.Substring(0, settings.IndexOf("<Services>")) +
+                "<Services><ServiceInfo><ServiceName>First</ServiceName><Executable>first.exe</Executable></ServiceInfo>" +
+                "<ServiceInfo><ServiceName>Second</ServiceName><Executable>services\\second.exe</Executable></ServiceInfo></Services></ChStatSettings>");
             Run.Script("first.exe", "echo first >> order.txt");
             Run.Script("services/second.exe", "echo second >> order.txt");
             Run.Script("NANDFlash/Zenvibex/NovaInstalacija/installer.exe", "echo installer >> order.txt");
