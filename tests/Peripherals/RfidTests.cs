@@ -58,8 +58,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
         /// <summary>Presents the card until a swipe is reported, then takes it away.</summary>
         private string Swipe(string card)
         {
-            _com2.Device.Card = card;
             string id;
+            while (_cards.TryTake(out id)) { } // a late report of the card before
+            _com2.Device.Card = card;
             bool got = _cards.TryTake(out id, 8000);
             _com2.Device.Card = null; // before the reader's next seek, 1 s after a card
             Assert.True(got, "no CardSwiped for " + card);
