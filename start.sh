@@ -31,7 +31,7 @@ done
 for f in COM1 COM2 modbus-dev rfid-dev; do while [ ! -e "$f" ]; do sleep 0.1; done; done
 export LD_PRELOAD="$run/ptyshim.so"
 mono Devices.exe modbus modbus-dev > modbus.log 2>&1 & pids+=($!)
-mono Devices.exe rfid rfid-dev > rfid.log 2>&1 & pids+=($!)
+mono Devices.exe rfid rfid-dev --card-file rfid-card --eeprom rfid-eeprom > rfid.log 2>&1 & pids+=($!)
 mono Devices.exe centralsystem 8180 04A1B2C3 > centralsystem.log 2>&1 & pids+=($!)
 until (exec 3<>/dev/tcp/127.0.0.1/8180) 2>/dev/null; do sleep 0.1; done
 # ServiceStarter and the services it starts run in a process group of their own; the stand-ins serve

@@ -9,9 +9,11 @@ if ! command -v mono >/dev/null || ! command -v socat >/dev/null || ! command -v
 fi
 dotnet build -nologo -v q -c Debug Zenvibex.ObraNia.ChargingStation.slnx
 out=tests/bin/Debug/net48
+# Mono's SerialPort opens the tests' pseudo-terminals through the modem-control shim.
+gcc -shared -fPIC -o "$out/ptyshim.so" stubs/ptyshim/ptyshim.c -ldl
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-(cd "$out" && mono "$runner" Zenvibex.ObraNia.ChargingStation.Tests.dll -parallel none -noshadow -xml results.xml) | tee "$out/results.txt"
+(cd "$out" && LD_PRELOAD="$PWD/ptyshim.so" mono "$runner" Zenvibex.ObraNia.ChargingStation.Tests.dll -parallel none -noshadow -xml results.xml) | tee "$out/results.txt"
 rc=${PIPESTATUS[0]}
 set -e
 python3 - "$out/results.xml" <<'PY'
