@@ -190,7 +190,6 @@ namespace OpenNETCF.IO.Serial
                     : System.IO.Ports.StopBits.One;
                 _port.Handshake = _detailedSettings.Handshake;
                 _port.DtrEnable = _detailedSettings.DTRControl != DTRControlFlows.Disable;
-                _port.ParityReplace = _detailedSettings.ReplaceErrorChar ? (byte)_detailedSettings.ErrorChar : (byte)0;
                 _port.ReadTimeout = ToTimeout(_detailedSettings.ReadTimeout);
                 _port.WriteTimeout = ToTimeout(_detailedSettings.WriteTimeout);
                 _port.Open();

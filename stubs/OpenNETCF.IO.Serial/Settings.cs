@@ -29,6 +29,7 @@ namespace OpenNETCF.IO.Serial
 
     /// <summary>
     /// Line settings applied at Open. Timeouts are in ms; a value above int.MaxValue waits forever.
+    /// The XOFF and special-character settings are kept only: SerialPort under Mono has none.
     /// </summary>
     public class DetailedPortSettings
     {

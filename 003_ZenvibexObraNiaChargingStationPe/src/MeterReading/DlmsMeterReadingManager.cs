@@ -171,13 +171,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                 }
                 else
                 {
-                    // Here ownUsagePhase is used as a 0-based index, unlike the 1-based rule in
-                    // the one-phase branch.
-                    if (ownUsage != null && ownUsagePhase != null && ownUsagePhase >= 0 && ownUsagePhase < task.Results.Length)
+                    // ownUsagePhase is 1-based, as in the one-phase branch: phase 1 is index 0.
+                    if (ownUsage != null && ownUsagePhase != null && ownUsagePhase >= 1 && ownUsagePhase <= task.Results.Length)
                     {
-                        task.Results[ownUsagePhase.Value] = task.Results[ownUsagePhase.Value] - ownUsage;
-                        if (task.Results[ownUsagePhase.Value] < 0)
-                            task.Results[ownUsagePhase.Value] = 0;
+                        task.Results[ownUsagePhase.Value - 1] = task.Results[ownUsagePhase.Value - 1] - ownUsage;
+                        if (task.Results[ownUsagePhase.Value - 1] < 0)
+                            task.Results[ownUsagePhase.Value - 1] = 0;
                     }
 
                     if (task.Results.Length != 3)

@@ -203,7 +203,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
             const Byte getConfigurationRegistersCount = 4;
             Byte[] rawData;
 
-            _modbus.ReadRegistersSlower(_ioSlaveAddress, GetConfigurationRegister, getConfigurationRegistersCount, out rawData);
+            if (!_modbus.ReadRegistersSlower(_ioSlaveAddress, GetConfigurationRegister, getConfigurationRegistersCount, out rawData))
+                rawData = null;
 
             if (rawData == null)
             {

@@ -680,8 +680,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         }
 
         /// <summary>
-        /// Sends the raw bytes without reading a reply, and returns false even when the write
-        /// succeeds.
+        /// Sends the raw bytes without reading a reply; true when the write succeeded.
         /// </summary>
         public Boolean SendBytes(Byte[] message)
         {
@@ -692,7 +691,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 {
                     _isReadWriteLocked = true;
                     if (_makeVerboseLogs)
-                        Utils.Info(_log, "Started Modbus.PresetSingleRegister ++++++++++++++++++++");
+                        Utils.Info(_log, "Started Modbus.SendBytes ++++++++++++++++++++");
                     if (Port.IsOpen)
                     {
                         if (_makeVerboseLogs)
@@ -706,6 +705,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                         try
                         {
                             Write(message, 0, message.Length);
+                            return true;
                         }
                         catch (Exception)
                         {
