@@ -30,9 +30,11 @@ for link in COM1:modbus COM2:rfid; do
 done
 for f in COM1 COM2 modbus-dev rfid-dev; do while [ ! -e "$f" ]; do sleep 0.1; done; done
 export LD_PRELOAD="$run/ptyshim.so"
-mono Devices.exe modbus modbus-dev > modbus.log 2>&1 & pids+=($!)
+# A meter on slave 2 (230 V, 10 A, 1234.5 kWh), the socket controller's (1) and light driver's (3) versions.
+mono Devices.exe modbus modbus-dev 2:16=f230 2:82=f10 2:352=f1234.5 3:10=0x0100 1:10=0x0102 1:11=0x0300 > modbus.log 2>&1 & pids+=($!)
 mono Devices.exe rfid rfid-dev --card-file rfid-card --eeprom rfid-eeprom > rfid.log 2>&1 & pids+=($!)
 mono Devices.exe centralsystem 8180 04A1B2C3 > centralsystem.log 2>&1 & pids+=($!)
+for ready in "modbus.log:Modbus bus on" "rfid.log:RFID reader on"; do until grep -qs "${ready#*:}" "${ready%%:*}"; do sleep 0.1; done; done
 until (exec 3<>/dev/tcp/127.0.0.1/8180) 2>/dev/null; do sleep 0.1; done
 # ServiceStarter and the services it starts run in a process group of their own; the stand-ins serve
 # them until the last of them ends.

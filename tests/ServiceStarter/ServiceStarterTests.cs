@@ -16,7 +16,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
     public sealed class StationStarts : IDisposable
     {
         public readonly StationRun Run = new StationRun();
-        public readonly string FirstLog, SecondLog, InstallerLog;
+        public readonly string FirstLog, FirstModbusLog, SecondLog, InstallerLog;
         public readonly int? FirstExit, SecondExit;
         public readonly bool Halted;
         public readonly string Order;
@@ -33,6 +33,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
 
             FirstExit = Run.Start("50", 90000);
             FirstLog = Run.Read("ServiceStarter.log");
+            FirstModbusLog = Run.Read("modbus.log");
             SecondExit = Run.Start("", 60000);
             Run.WaitFor(() => Run.Read("order.txt").Split('\n').Length == 3, 10000);
             Order = Run.Read("order.txt");
@@ -94,7 +95,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
             Assert.Equal("192.168.1.25", run.Registry("LocalMachine", "Comm/DM9CE1/Parms/TcpIp", "IpAddress"));
             Assert.Equal("0", run.Registry("LocalMachine", "Comm/DM9CE1/Parms/TcpIp", "EnableDHCP"));
             Assert.Contains("LCD (en-GB): Restart after TCP-IP settings change...", _starts.FirstLog);
-            Assert.Contains("slave 10 register 40 written 1", run.Read("modbus.log"));
+            Assert.Contains("slave 10 register 40 written 1", _starts.FirstModbusLog);
             Assert.Contains("SetSystemPowerState flags 0x00200000", run.Read("coredll.log"));
             Assert.Equal(0, _starts.SecondExit);
             Assert.DoesNotContain("SetTcpIpSettings changed", _starts.SecondLog);
