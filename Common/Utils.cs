@@ -97,11 +97,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
         }
 
         /// <summary>
-        /// Returns an unstarted process for the executable, or null when the executable is not there.
+        /// Returns an unstarted process for the executable (a path relative to the working folder, or
+        /// absolute), or null when the executable is not there.
         /// </summary>
         public static Process CreateProcess(ZenvibexLogger log, string exePath, string args)
         {
-            string path = exePath.Replace('\\', Path.DirectorySeparatorChar);
+            string path = Path.GetFullPath(exePath.Replace('\\', Path.DirectorySeparatorChar));
             if (!File.Exists(path))
             {
                 log.Error("Executable " + path + " does not exist");
