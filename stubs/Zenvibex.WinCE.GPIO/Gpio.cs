@@ -2,6 +2,7 @@
 // Zenvibex.WinCE.ZenvibexGpio): each pin is a file holding 0 or 1 in the working folder's gpio/
 // folder (gpio/E1, gpio/B15 ...; the buzzer is gpio/buzzer). Outputs are written to their file,
 // inputs are read from it on every Value get, so a run or a test flips an input by writing its file.
+// The buzzer, which a run cannot hear, also records each switch in gpio/buzzer.log ("ms 1" or "ms 0").
 using System;
 using System.IO;
 
@@ -112,13 +113,18 @@ namespace Zenvibex.WinCE.ZenvibexGpio
     /// <summary>Buzzer outputs: Ao5 switches the tone on, Ao4 switches it off.</summary>
     public enum ZenvibexGpioPinEnum { Ao4, Ao5 }
 
-    /// <summary>The buzzer driver; the tone's state is the pin file gpio/buzzer (1 = sounding).</summary>
+    /// <summary>
+    /// The buzzer driver; the tone's state is the pin file gpio/buzzer (1 = sounding), and each switch
+    /// is recorded in gpio/buzzer.log with its time in milliseconds.
+    /// </summary>
     public static class ZenvibexGpioDriverV1
     {
         public static void WriteOutputValueToDevice(ZenvibexGpioPinEnum pin)
         {
-            Zenvibex.WinCE.GPIO.PinFile.Write(Zenvibex.WinCE.GPIO.PinFile.PathOf("buzzer"),
-                pin == ZenvibexGpioPinEnum.Ao5 ? Zenvibex.WinCE.GPIO.PinValue.High : Zenvibex.WinCE.GPIO.PinValue.Low);
+            string buzzer = Zenvibex.WinCE.GPIO.PinFile.PathOf("buzzer");
+            bool on = pin == ZenvibexGpioPinEnum.Ao5;
+            Zenvibex.WinCE.GPIO.PinFile.Write(buzzer, on ? Zenvibex.WinCE.GPIO.PinValue.High : Zenvibex.WinCE.GPIO.PinValue.Low);
+            System.IO.File.AppendAllText(buzzer + ".log", (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond) + (on ? " 1\n" : " 0\n"));
         }
     }
 }

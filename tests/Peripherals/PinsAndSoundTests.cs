@@ -63,27 +63,20 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
         }
 
         /// <summary>The lengths in ms of the tones the buzzer pin file shows while the action runs.</summary>
+        /// <summary>The lengths (ms) of the tones the buzzer stand-in recorded while the action ran.</summary>
         private static List<long> Tones(Action action)
         {
-            List<long> tones = new List<long>();
-            string buzzer = Path.Combine("gpio", "buzzer");
-            bool done = false;
-            Thread sampler = new Thread(() =>
-            {
-                Stopwatch on = null;
-                while (!done)
-                {
-                    bool sounding = File.Exists(buzzer) && File.ReadAllText(buzzer) == "1";
-                    if (sounding && on == null) on = Stopwatch.StartNew();
-                    if (!sounding && on != null) { tones.Add(on.ElapsedMilliseconds); on = null; }
-                    Thread.Sleep(2);
-                }
-            });
-            sampler.Start();
+            string log = Path.Combine("gpio", "buzzer.log");
+            if (File.Exists(log)) File.Delete(log);
             action();
-            Thread.Sleep(50);
-            done = true;
-            sampler.Join();
+            List<long> tones = new List<long>();
+            long on = -1;
+            foreach (string line in File.ReadAllLines(log))
+            {
+                long ms = long.Parse(line.Split(' ')[0]);
+                if (line.EndsWith(" 1")) on = ms;
+                else if (on >= 0) { tones.Add(ms - on); on = -1; }
+            }
             return tones;
         }
 
