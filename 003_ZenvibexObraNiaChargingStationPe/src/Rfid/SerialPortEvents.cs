@@ -10,8 +10,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
     /// <summary>
     /// Mono's SerialPort has the DataReceived event but never raises it. Under Mono, every port
     /// handed to Watch gets the event raised from one background thread while bytes wait to be read
-    /// (checked every 10 ms), so the readers' handlers run as they do on Windows. Elsewhere Watch
-    /// does nothing.
+    /// (checked every 10 ms), so the readers' handlers run as they do on Windows; a closed port is
+    /// dropped. Elsewhere Watch does nothing.
     /// </summary>
     internal static class SerialPortEvents
     {
@@ -47,9 +47,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                 lock (_ports) ports = _ports.ToArray();
                 foreach (SerialPort port in ports)
                 {
+                    if (!port.IsOpen)
+                    {
+                        lock (_ports) _ports.Remove(port); // Watch adds it again when it reopens
+                        continue;
+                    }
                     try
                     {
-                        if (port.IsOpen && port.BytesToRead > 0)
+                        if (port.BytesToRead > 0)
                             _raise.Invoke(port, args);
                     }
                     catch (InvalidOperationException) { } // closed meanwhile
