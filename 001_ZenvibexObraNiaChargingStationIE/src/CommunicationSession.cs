@@ -104,6 +104,8 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
         {
             _commState.Reset();
             _powerSwitchClosed = false;
+            _sessionId = null;
+            _saScheduleTupleId = 0;
             string schema = XmlMessages.MsgDef.NamespaceName;
             // The message files of this socket's session.
             string dir = Path.Combine(Utils.GetBaseDirectory(), "V2G" + SocketCode);

@@ -109,6 +109,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests
         [Fact]
         public void MessageOutOfOrder_IsRefusedAndEndsTheSession()
         {
+            // A car sets up a session and leaves; the next connection is a new car, without its session id.
+            using (var client = new TcpClient("127.0.0.1", StartStation()) { ReceiveTimeout = 5000 })
+            {
+                NetworkStream stream = client.GetStream();
+                Exchange(stream, 0x8001, string.Format(Hello, MsgDef));
+                Assert.Equal("OK_NewSessionEstablished", Code(Exchange(stream, 0x8001, "<V2G_Message xmlns='" + MsgDef + "'><Header/><Body><SessionSetupReq xmlns='urn:iso:15118:2:2010:MsgBody'/></Body></V2G_Message>")));
+            }
+            Assert.True(_station.Join(5000));
             using (var client = new TcpClient("127.0.0.1", StartStation()) { ReceiveTimeout = 5000 })
             {
                 NetworkStream stream = client.GetStream();
@@ -116,6 +124,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests
                 XElement res = Exchange(stream, 0x8001, "<V2G_Message xmlns='" + MsgDef + "'><Header/><Body><ChargingStatusReq xmlns='urn:iso:15118:2:2010:MsgBody'/></Body></V2G_Message>");
                 Assert.Equal("ChargingStatusRes", res.Descendants().First(e => e.Name.LocalName.EndsWith("Res")).Name.LocalName);
                 Assert.Equal("FAILED_SequenceError", Code(res));
+                Assert.Equal("", res.Descendants().First(e => e.Name.LocalName == "SessionID").Value);
                 Assert.Equal(0, stream.Read(new byte[1], 0, 1));
             }
         }

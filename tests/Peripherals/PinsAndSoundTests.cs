@@ -52,8 +52,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
             ManualResetEvent shutdown = new ManualResetEvent(false), other = new ManualResetEvent(false);
             SetPin("B2", 0);
             SetPin("B3", 0);
-            PinListener.Instance.AddPin(new PinName(Port.B, 2), PinValue.Low, v => shutdown.Set(), true, 1);
+            // B3 comes first, so the pass that runs the shutdown handler has read B3 before it is set.
             PinListener.Instance.AddPin(new PinName(Port.B, 3), PinValue.Low, v => other.Set(), false, 1);
+            PinListener.Instance.AddPin(new PinName(Port.B, 2), PinValue.Low, v => shutdown.Set(), true, 1);
             PinListener.Instance.Start();
 
             SetPin("B2", 1);
@@ -62,7 +63,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
             Assert.False(other.WaitOne(1200));
         }
 
-        /// <summary>The lengths in ms of the tones the buzzer pin file shows while the action runs.</summary>
         /// <summary>The lengths (ms) of the tones the buzzer stand-in recorded while the action ran.</summary>
         private static List<long> Tones(Action action)
         {
