@@ -32,19 +32,17 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             string xmlFileNameToWrite = Path.Combine(filePath, filebase + ".xml");
             try
             {
-                // The prefix table is built once and shared by every later call; the null check
-                // and the creation are not under the lock.
+                // The prefix table is built once, filled before it is shared, and used by every
+                // later call.
                 if (null == _ns)
                 {
-                    _ns = new XmlSerializerNamespaces();
-                    lock (_ns)
-                    {
-                        _ns.Add("v2gci_b", "urn:iso:15118:2:2010:MsgBody");
-                        _ns.Add("xmlsig", "http://www.w3.org/2000/09/xmldsig#");
-                        _ns.Add("v2gci_d", "urn:iso:15118:2:2010:MsgDef");
-                        _ns.Add("v2gci_t", "urn:iso:15118:2:2010:MsgDataTypes");
-                        _ns.Add("v2gci_h", "urn:iso:15118:2:2010:MsgHeader");
-                    }
+                    var ns = new XmlSerializerNamespaces();
+                    ns.Add("v2gci_b", "urn:iso:15118:2:2010:MsgBody");
+                    ns.Add("xmlsig", "http://www.w3.org/2000/09/xmldsig#");
+                    ns.Add("v2gci_d", "urn:iso:15118:2:2010:MsgDef");
+                    ns.Add("v2gci_t", "urn:iso:15118:2:2010:MsgDataTypes");
+                    ns.Add("v2gci_h", "urn:iso:15118:2:2010:MsgHeader");
+                    _ns = ns;
                 }
 
                 // A serializer is built on every call, for the runtime type rather than the

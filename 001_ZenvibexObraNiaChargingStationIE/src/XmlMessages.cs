@@ -238,10 +238,10 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             if (evseStatus == null) return null;
 
             var xmlElement = new XElement(ns + elementName,
-                new XElement(DataTypes + "EVSENotification", evseStatus.EVSENotification),
-                new XElement(DataTypes + "NotificationMaxDelay", evseStatus.NotificationMaxDelay),
                 new XElement(DataTypes + "PowerSwitchClosed", evseStatus.PowerSwitchClosed),
-                new XElement(DataTypes + "RCD", evseStatus.RCD)
+                new XElement(DataTypes + "RCD", evseStatus.RCD),
+                new XElement(DataTypes + "NotificationMaxDelay", evseStatus.NotificationMaxDelay),
+                new XElement(DataTypes + "EVSENotification", evseStatus.EVSENotification)
             );
             return xmlElement;
         }
@@ -308,9 +308,9 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
                                 new XElement(DataTypes + "PMax", pMaxSchedule.PMax))))
             );
 
-            // SalesTariff is always written after PMaxSchedule. Its fields are read without a null
-            // check.
-            xmlElement.Add(new XElement(DataTypes + "SalesTariff",
+            // SalesTariff is optional; when present it is written after PMaxSchedule.
+            if (tuple.SalesTariff != null)
+                xmlElement.Add(new XElement(DataTypes + "SalesTariff",
                                     new XElement(DataTypes + "SalesTariffID", tuple.SalesTariff.SalesTariffID),
                                     new XElement(DataTypes + "SalesTariffDescription", tuple.SalesTariff.SalesTariffDescription),
                                     new XElement(DataTypes + "NumEPriceLevels", tuple.SalesTariff.NumEPriceLevels),

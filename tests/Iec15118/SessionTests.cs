@@ -75,7 +75,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests
             _state.SAScheduleList = new SAScheduleListType { SAScheduleTuple = new[] { new SAScheduleTupleType {
                 SAScheduleTupleID = 7,
                 PMaxSchedule = new PMaxScheduleType { PMaxScheduleID = 1, PMaxScheduleEntry = new[] { new PMaxScheduleEntryType { Item = interval, PMax = 7400 } } },
-                SalesTariff = new SalesTariffType { SalesTariffID = 2, SalesTariffEntry = new[] { new SalesTariffEntryType { Item = interval, EPriceLevel = 1 } } } } } };
+                SalesTariff = new SalesTariffType { SalesTariffID = 2, SalesTariffEntry = new[] { new SalesTariffEntryType { Item = interval, EPriceLevel = 1 } } } },
+                new SAScheduleTupleType { SAScheduleTupleID = 8, PMaxSchedule = new PMaxScheduleType { PMaxScheduleID = 2, PMaxScheduleEntry = new[] { new PMaxScheduleEntryType { Item = interval, PMax = 3700 } } } } } };
             _state.MeterInfo = new MeterInfoType { MeterID = "MTR-77", MeterReading = new PhysicalValueType { Value = 4321, Unit = unitSymbolType.Wh, UnitSpecified = true } };
             CommunicationSession started = null;
             _manager.NewSession += (s, e) => started = e.Session;
@@ -100,6 +101,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests
             Assert.Contains("<v2gci_t:EnergyTransferType>AC_three_phase_core<", text);
             Assert.Matches(@"EVSEMaxVoltage>\s*<v2gci_t:Multiplier>0</v2gci_t:Multiplier>\s*<v2gci_t:Value>240<", text);
             Assert.Contains("<v2gci_t:PMax>7400<", text);
+            Assert.Contains("<v2gci_t:PMax>3700<", text);
+            // Every AC status, in each reply that carries one, lists its children in the schema's order.
+            Assert.Equal(Regex.Matches(text, "<v2gci_[bt]:AC_EVSEStatus>").Count,
+                Regex.Matches(text, @"<v2gci_[bt]:AC_EVSEStatus>\s*<v2gci_t:PowerSwitchClosed>\w+</v2gci_t:PowerSwitchClosed>\s*<v2gci_t:RCD>").Count);
             Assert.Contains("<v2gci_b:SAScheduleTupleID>7<", text);
             Assert.Contains("<v2gci_b:MeterID>MTR-77<", text);
             Assert.Contains("<v2gci_t:Value>4321<", text);
