@@ -33,7 +33,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Examples.Ocpp
                     return 1;
                 }
 
-                int transactionId = client.StartTransaction(box, 1, idTag, DateTime.UtcNow, 1000, 0, out info);
+                int transactionId = client.StartTransaction(box, 1, idTag, DateTime.UtcNow, 1000, null, out info);
                 Console.WriteLine("StartTransaction: id {0}, tag {1}", transactionId, info.status);
 
                 MeterValue[] values = { Energy(1500, ReadingContext.SamplePeriodic), Energy(2250, ReadingContext.TransactionEnd) };

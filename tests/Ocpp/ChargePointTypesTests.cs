@@ -25,6 +25,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests
         [InlineData(typeof(RemoteResetRequest), "<resetRequest" + Cp + "<type>Soft</type></resetRequest>")]
         [InlineData(typeof(RemoteResetResponse), "<resetResponse" + Cp + "<status>Rejected</status></resetResponse>")]
         [InlineData(typeof(RemoteStartTransactionRequest), "<remoteStartTransactionRequest" + Cp + "<connectorId>2</connectorId><idTag>TAG</idTag></remoteStartTransactionRequest>")]
+        [InlineData(typeof(RemoteStartTransactionRequest), "<remoteStartTransactionRequest" + Cp + "<idTag>TAG</idTag></remoteStartTransactionRequest>")]
         [InlineData(typeof(RemoteStartTransactionResponse), "<remoteStartTransactionResponse" + Cp + "<status>Rejected</status></remoteStartTransactionResponse>")]
         [InlineData(typeof(RemoteStopTransactionResponse), "<remoteStopTransactionResponse" + Cp + "<status>Rejected</status></remoteStopTransactionResponse>")]
         [InlineData(typeof(UnlockConnectorRequest), "<unlockConnectorRequest" + Cp + "<connectorId>1</connectorId></unlockConnectorRequest>")]

@@ -48,7 +48,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
             return result;
         }
         
-        public int StartTransaction(string chargeBoxIdentity, int connectorId, string idTag, System.DateTime timestamp, int meterStart, int reservationId, out IdTagInfo idTagInfo) {
+        public int StartTransaction(string chargeBoxIdentity, int connectorId, string idTag, System.DateTime timestamp, int meterStart, System.Nullable<int> reservationId, out IdTagInfo idTagInfo) {
             StartTransactionRequest req = new StartTransactionRequest(chargeBoxIdentity, connectorId, idTag, timestamp, meterStart, reservationId);
             StartTransactionResponse resp = StartTransaction(req);
             idTagInfo = resp.idTagInfo;
@@ -97,17 +97,21 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
             return headers;
         }
 
+        private static readonly System.Random random = new System.Random();
+
         private String GenerateMessageID() {
-            System.Random random = new System.Random();
             const string chars = "0123456789abcdef";
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             
             sb.Append ("urn:uuid:");
-            for (int i = 0; i < 32; i++)
+            lock (random)
             {
-                sb.Append(chars[random.Next(chars.Length)]);
-                if (i == 7 || i == 11 || i == 15 || i == 19) {
-                    sb.Append ("-");
+                for (int i = 0; i < 32; i++)
+                {
+                    sb.Append(chars[random.Next(chars.Length)]);
+                    if (i == 7 || i == 11 || i == 15 || i == 19) {
+                        sb.Append ("-");
+                    }
                 }
             }
             return sb.ToString();
@@ -174,14 +178,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
             Microsoft.Tools.ServiceModel.CFClientBase<ICentralSystemService1_6>.CFInvokeInfo invokeInfo = new Microsoft.Tools.ServiceModel.CFClientBase<ICentralSystemService1_6>.CFInvokeInfo();
             invokeInfo.Action = "/ClearChargingProfile";
             invokeInfo.RequestIsWrapped = true;
-            invokeInfo.ReplyAction = "/ClearChargingProfile";
+            invokeInfo.ReplyAction = "/ClearChargingProfileResponse";
             invokeInfo.ResponseIsWrapped = true;
             invokeInfo.Headers = this.CreateCommonHeaders(request.chargeBoxIdentity);
             ClearChargingProfileResponse result = this.Invoke<ClearChargingProfileRequest, ClearChargingProfileResponse>(invokeInfo, request);
             return result;
         }
         
-        public ClearChargingProfileResponse ClearChargingProfile(string chargeBoxIdentity, int id, int connectorId, ChargingProfilePurposeType chargingProfilePurpose, int stackLevel) {
+        public ClearChargingProfileResponse ClearChargingProfile(string chargeBoxIdentity, int id, int connectorId, System.Nullable<ChargingProfilePurposeType> chargingProfilePurpose, System.Nullable<int> stackLevel) {
             ClearChargingProfileRequest req = new ClearChargingProfileRequest(chargeBoxIdentity, id, connectorId, chargingProfilePurpose, stackLevel);
             ClearChargingProfileResponse resp = ClearChargingProfile(req);
             return resp;

@@ -283,16 +283,20 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         [System.Xml.Serialization.XmlElementAttribute(Namespace="urn://Ocpp/Cs/2015/10/", Order=4)]
         public int reservationId;
         
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool reservationIdSpecified;
+        
         public StartTransactionRequest() {
         }
         
-        public StartTransactionRequest(string chargeBoxIdentity, int connectorId, string idTag, System.DateTime timestamp, int meterStart, int reservationId) {
+        public StartTransactionRequest(string chargeBoxIdentity, int connectorId, string idTag, System.DateTime timestamp, int meterStart, System.Nullable<int> reservationId) {
             this.chargeBoxIdentity = chargeBoxIdentity;
             this.connectorId = connectorId;
             this.idTag = idTag;
             this.timestamp = timestamp;
             this.meterStart = meterStart;
-            this.reservationId = reservationId;
+            this.reservationIdSpecified = reservationId.HasValue;
+            this.reservationId = reservationId.GetValueOrDefault();
         }
     }
     
@@ -541,18 +545,26 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         [System.Xml.Serialization.XmlElementAttribute(Namespace="urn://Ocpp/Cp/2015/10/", Order=2)]
         public ChargingProfilePurposeType chargingProfilePurpose;
 
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool chargingProfilePurposeSpecified;
+
         [System.Xml.Serialization.XmlElementAttribute(Namespace="urn://Ocpp/Cp/2015/10/", Order=3)]
         public int stackLevel;
+        
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool stackLevelSpecified;
         
         public ClearChargingProfileRequest() {
         }
         
-        public ClearChargingProfileRequest(string chargeBoxIdentity, int id, int connectorId, ChargingProfilePurposeType chargingProfilePurpose, int stackLevel) {
+        public ClearChargingProfileRequest(string chargeBoxIdentity, int id, int connectorId, System.Nullable<ChargingProfilePurposeType> chargingProfilePurpose, System.Nullable<int> stackLevel) {
             this.chargeBoxIdentity = chargeBoxIdentity;
             this.id = id;
             this.connectorId = connectorId;
-            this.chargingProfilePurpose = chargingProfilePurpose;
-            this.stackLevel = stackLevel;
+            this.chargingProfilePurposeSpecified = chargingProfilePurpose.HasValue;
+            this.chargingProfilePurpose = chargingProfilePurpose.GetValueOrDefault();
+            this.stackLevelSpecified = stackLevel.HasValue;
+            this.stackLevel = stackLevel.GetValueOrDefault();
         }
     }
     

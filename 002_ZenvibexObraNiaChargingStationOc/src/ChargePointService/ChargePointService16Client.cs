@@ -46,10 +46,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService {
     public class RemoteStartTransactionRequest {
         
         /// <summary>
-        /// There is no specified flag, so connectorId is always written; an unset request sends 0
-        /// rather than leaving the element out.
+        /// Written only when set, as connectorIdFieldSpecified tells; an unset request leaves the
+        /// element out.
         /// </summary>
         private int connectorIdField;
+        
+        private bool connectorIdFieldSpecified;
         
         /// <summary>
         /// A null idTag writes no idTag element.
@@ -67,6 +69,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService {
             }
             set {
                 this.connectorIdField = value;
+                this.connectorIdFieldSpecified = true;
+            }
+        }
+        
+        [XmlIgnore]
+        public bool ConnectorIdSpecified {
+            get {
+                return this.connectorIdFieldSpecified;
+            }
+            set {
+                this.connectorIdFieldSpecified = value;
             }
         }
         
