@@ -126,11 +126,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals
 
         public void UpdateStatus(string socketCode, ChargingStatusEnum newStatus)
         {
-            // Codes not registered in SetUpChargingSpots are ignored silently.
+            // Codes not registered in SetUpChargingSpots are ignored silently. The write takes the
+            // lock UpdateLights enumerates under, so a timer tick never sees the dictionary change.
             if (_chargingSpots.ContainsKey(socketCode))
             {
-                _chargingSpots[socketCode] = newStatus;
-                UpdateLights();
+                lock (_lockUpdateLights)
+                {
+                    _chargingSpots[socketCode] = newStatus;
+                    UpdateLights();
+                }
             }
         }
 
@@ -408,6 +412,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals
                     _circlePin1.Dispose();
                 if (_circlePin2 != null)
                     _circlePin2.Dispose();
+                if (_leftLineGreenPin != null)
+                    _leftLineGreenPin.Dispose();
+                if (_leftLineRedPin != null)
+                    _leftLineRedPin.Dispose();
+                if (_rightLineGreenPin != null)
+                    _rightLineGreenPin.Dispose();
+                if (_rightLineRedPin != null)
+                    _rightLineRedPin.Dispose();
                 if (_updateTimer != null)
                     _updateTimer.Dispose();
 

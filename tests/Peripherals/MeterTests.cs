@@ -66,9 +66,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
             Assert.Equal(500f, algodue.ReadMeterValue(High));
             Assert.Equal(7.5f, algodue.ReadCurrentPower(High));
 
-            Floats(7, 101, true, 16f, 12f, 8f, 700f, 1.5f, 3.2f);
+            Floats(7, 101, true, 12f, 16f, 8f, 700f, 1.5f, 3.2f);
             IMeterReadingManager optical = new OpticalMeterReadingManager(Spot(7), modbus);
             Assert.Equal(16f, optical.ReadCurrent(High, true, null, null));
+            Assert.Equal(16f, optical.ReadCurrent(High, false, null, null));   // the highest phase, cached too
             Assert.Equal(700f, optical.ReadMeterValue(High));
             Assert.Equal(1.5f, optical.ReadEnergyActive(High));
             Assert.Equal(3.2f, optical.ReadCurrentPower(High));
@@ -131,6 +132,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
                     // own usage of 2 A on phase 1: L1 16 - 2 = 14 A is the highest phase
                     Assert.Equal(14f, manager.ReadCurrent(TaskPriority.High, true, 2f, 1));
                     Assert.Equal(CarPhasesEnum.Three, manager.CarActualPhasesUsed);
+
+                    // Energy is read once a quarter hour: a second call in it keeps the first value.
+                    while (DateTime.Now.Minute % 15 == 14 && DateTime.Now.Second >= 50)
+                        System.Threading.Thread.Sleep(1000);
+                    meter.Set("1-1:1.4.0", 2500);
+                    float? energy = manager.ReadEnergyActive(TaskPriority.High);
+                    meter.Set("1-1:1.4.0", 9999);
+                    Assert.NotNull(energy);
+                    Assert.Equal(energy, manager.ReadEnergyActive(TaskPriority.High));
                 }
                 finally
                 {

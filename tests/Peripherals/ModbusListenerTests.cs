@@ -52,7 +52,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
                 Record("TooHigh"), Record("MeterError"), true, 0f, 1, false, false, new SocketControllerStates());
             for (int i = 0; i < 2; i++)
             {
-                listener.AddSetCurrentMethodsCalls(i, Record("SinglePhase" + i), Record("InputLimit" + i));
+                // Only socket 0 recalculates its current when the input limit changes.
+                listener.AddSetCurrentMethodsCalls(i, Record("SinglePhase" + i), i == 0 ? Record("InputLimit0") : null);
                 listener.AddRCDAndTripAutoreclosureCall(i, Record("Trip" + i));
             }
             bool powerLoss = false;

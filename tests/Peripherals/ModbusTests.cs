@@ -124,11 +124,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
                 int crc = ModbusBus.Crc(request, 6);
                 request[6] = (byte)crc;
                 request[7] = (byte)(crc >> 8);
-                port.Write(request, 0, 8);
+                byte[] buffer = new byte[16];   // the frame twice: only the second copy is sent
+                request.CopyTo(buffer, 0);
+                request.CopyTo(buffer, 8);
+                port.Write(buffer, 8, 8);
                 byte[] reply = new byte[7];
                 for (int i = 0; i < reply.Length; i++)
                     reply[i] = (byte)port.ReadByte();
                 Assert.Equal("0A-03-02-04-96", BitConverter.ToString(reply, 0, 5));
+                Assert.Throws<TimeoutException>(() => port.ReadByte());   // no second reply came
                 port.Dispose();
             }
         }

@@ -284,15 +284,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
             return _lastEnergyActiveValue;
         }
         /// <summary>
-        /// Start of the current quarter hour, e.g. 10:37:42 becomes 10:30:00; milliseconds are
-        /// kept.
+        /// Start of the current quarter hour, e.g. 10:37:42.5 becomes 10:30:00, so every call in
+        /// the same quarter hour gives the same value.
         /// </summary>
         private static DateTime GetStartOfLastInterval()
         {
             DateTime currentTime = DateTime.Now;
             int minute = currentTime.Minute;
             int modulo = minute % 15;
-            var offset = new TimeSpan(0, modulo, currentTime.Second);
+            var offset = new TimeSpan(0, modulo, currentTime.Second).Add(new TimeSpan(currentTime.Ticks % TimeSpan.TicksPerSecond));
             var startOfLastInterval = currentTime.Subtract(offset);
             return startOfLastInterval;
         }

@@ -61,6 +61,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
         private IMeterReadingManager _meterReadingManager = null;
 
         private string _socketCode = "";
+        private bool _timerStopped = false;
         private bool _disposed = false;
         #endregion
         /// <summary>
@@ -109,7 +110,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
         /// </summary>
         public void StopTimer()
         {
-            _dbUpdateTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            // Taken so that a running update finishes first and does not arm the timer again.
+            lock (_updatingValues)
+            {
+                _timerStopped = true;
+                _dbUpdateTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            }
         }
 
         /// <summary>
@@ -235,9 +241,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                 }
                 finally
                 {
-                    //Tole mora bit vedno klicano
+                    //Tole mora bit vedno klicano, razen po StopTimer ali Dispose
                     int next = GetNextTimerTick();
-                    _dbUpdateTimer.Change(next, System.Threading.Timeout.Infinite);
+                    if (!_timerStopped && !_disposed)
+                        _dbUpdateTimer.Change(next, System.Threading.Timeout.Infinite);
                 }
 
 
@@ -275,15 +282,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
             {
                 // Perform cleanup code:
                 _log.Debug("Disposing LoadProfileWorker");
-                try
+                // Taken so that a running update finishes first and then leaves the timer alone.
+                lock (_updatingValues)
                 {
-                    // Exceptions from disposing the timer are swallowed, so disposing can never
-                    // throw.
-                    _dbUpdateTimer.Dispose();
+                    try
+                    {
+                        // Exceptions from disposing the timer are swallowed, so disposing can never
+                        // throw.
+                        _dbUpdateTimer.Dispose();
+                    }
+                    catch { }
+
+                    _disposed = true;
                 }
-                catch { }
-               
-                _disposed = true;
             }
 
             // Preventing the dispose method from being called multiple times

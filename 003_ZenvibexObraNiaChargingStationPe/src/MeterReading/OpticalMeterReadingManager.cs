@@ -234,9 +234,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 		}
 
 		/// <summary>
-		/// forceNewRead reads the meter directly and bypasses the cache. Without it only phase 1
-		/// comes from ReadAndCache, not the max of the phases. ownUsage and ownUsagePhase are not
-		/// applied on either path.
+		/// forceNewRead reads the meter directly and bypasses the cache. Without it the phases come
+		/// from ReadAndCache; both paths return the max of the phases. ownUsage and ownUsagePhase
+		/// are not applied on either path.
 		/// </summary>
 		public float? ReadCurrent(TaskPriority priority, bool forceNewRead, float? ownUsage, int? ownUsagePhase)
 		{
@@ -294,9 +294,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 			}
 			else //if(forceNewRead)
 			{
-				float? toReturn = null;
+				float? toReturn = null, current2, current3;
 				bool usedcachedValue = false;
 				this.ReadAndCache(this._current1Idx, out toReturn, out usedcachedValue);
+				this.ReadAndCache(this._current2Idx, out current2, out usedcachedValue);
+				this.ReadAndCache(this._current3Idx, out current3, out usedcachedValue);
+				if (current2 != null && !(toReturn >= current2))
+					toReturn = current2;
+				if (current3 != null && !(toReturn >= current3))
+					toReturn = current3;
 				return toReturn;
 			}
 		}
@@ -411,16 +417,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 		}
 
 		/// <summary>
-		/// Returns the current time moved back to the latest quarter hour, to whole seconds.
-		/// 10:37:42.5 gives 10:30:00.5. Milliseconds are kept, so two calls in the same interval
-		/// differ, and the check in ReadEnergyActive compares unequal almost every time.
+		/// Returns the current time moved back to the latest quarter hour. 10:37:42.5 gives
+		/// 10:30:00, so two calls in the same interval are equal and ReadEnergyActive reads once
+		/// per interval.
 		/// </summary>
 		private static DateTime GetStartOfLastInterval()
 		{
 			DateTime now = DateTime.Now;
 			int min = now.Minute;
 			int remainder = min % 15;
-			TimeSpan amountToSubtract = new TimeSpan(0, remainder, now.Second);
+			TimeSpan amountToSubtract = new TimeSpan(0, remainder, now.Second).Add(new TimeSpan(now.Ticks % TimeSpan.TicksPerSecond));
 			DateTime startOfInterval = now.Subtract(amountToSubtract);
 			return startOfInterval;
 		}

@@ -159,15 +159,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 if (ioConfig.Meter1Type != meter1Type)
                 {
                     configuredString += "Meter1Type, ";
-                    // The && short-circuits: once an earlier write has failed, ConfigureMeterType
-                    // is not called and this meter type is left unwritten.
-                    success = success && ConfigureMeterType(meter1Type, true);
+                    // ConfigureMeterType comes first, so the meter type is written even when an
+                    // earlier write has failed.
+                    success = ConfigureMeterType(meter1Type, true) && success;
                 }
 
                 if (ioConfig.Meter2Type != meter2Type)
                 {
                     configuredString += "Meter2Type, ";
-                    success = success && ConfigureMeterType(meter2Type, false);
+                    success = ConfigureMeterType(meter2Type, false) && success;
 
                 }
 

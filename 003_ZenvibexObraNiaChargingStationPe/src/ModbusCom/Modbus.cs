@@ -303,8 +303,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
 
         /// <summary>
         /// Reads exactly response.Length bytes, so the caller must size the buffer to the exact
-        /// reply length. A shorter reply ends in a byte read timeout and a longer one leaves bytes
-        /// behind, which the next Write discards.
+        /// reply length; an exception reply ends after its 5 bytes. A shorter reply ends in a byte
+        /// read timeout and a longer one leaves bytes behind, which the next Write discards.
         /// </summary>
         private Boolean GetResponse(Byte slave, ref Byte[] response, ref int readBytes)
         {
@@ -325,6 +325,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
 
                     response[i] = (Byte)Port.ReadByte();
                     readBytes = i + 1;
+                    // An exception reply (function code with the high bit set) is 5 bytes long.
+                    if (readBytes == 5 && response[1] > 0x7f)
+                        break;
                     // Each byte has its own ReadTimeoutMs, but the whole message must also finish
                     // within MessageTimeoutMs. The check runs only after a byte arrives, so a slow
                     // message is reported late rather than cut off early.
@@ -902,14 +905,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         }
 
         /// <summary>
-        /// The port is disposed only once. The finalizer path also disposes the port, since the
-        /// port is the only resource held.
+        /// The port and the restart alert timer are disposed only once, on the finalizer path too.
         /// </summary>
         private void Dispose(bool disposing)
         {
             if (!_disposed)
             {
                 this.Port.Dispose();
+                if (_restartTimer != null)
+                    _restartTimer.Dispose();
                 _disposed = true;
             }
             if (disposing)

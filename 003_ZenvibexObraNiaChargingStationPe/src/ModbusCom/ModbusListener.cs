@@ -1082,9 +1082,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                     null, "Decrease power event", null);
                                 _log.Warn("Current will be set due to modified DI. DI value:" + Convert.ToString(DigitalIOValues, 2));
                                 // Both sockets recalculate their current on a pool thread. A
-                                // socket without a registered method queues a null callback.
+                                // socket without a registered method is skipped.
                                 for (int i = 0; i < this._meterMgrList.Length; i++)
-                                    ThreadPool.QueueUserWorkItem(this._SetCurrentOnInputLimitChangeMethods[i]);
+                                    if (this._SetCurrentOnInputLimitChangeMethods[i] != null)
+                                        ThreadPool.QueueUserWorkItem(this._SetCurrentOnInputLimitChangeMethods[i]);
                             }
                         }
                         if (ioParams.ProtectionTripping)

@@ -101,8 +101,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 _netPort.ReadTimeout = _readTimeout;
                 _netPort.WriteTimeout = _writeTimeout;
 
-                // Each call to Open adds another subscription, so opening repeatedly raises
-                // DataReceived once per Open for each event.
+                // The handler is removed before it is added, so a reopened port raises
+                // DataReceived once per event.
+                _netPort.DataReceived -= new SerialDataReceivedEventHandler(_netPort_DataReceived);
                 _netPort.DataReceived += new SerialDataReceivedEventHandler(_netPort_DataReceived); 
 
                 _netPort.Open();                
@@ -132,6 +133,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 _openNetCfPort.DetailedSettings.ReadTimeout = (uint)_readTimeout;
                 _openNetCfPort.DetailedSettings.WriteTimeout = (uint)_writeTimeout;
 
+                _openNetCfPort.DataReceived -= new OpenNETCF.IO.Serial.Port.CommEvent(_openNetCfPort_DataReceived);
                 _openNetCfPort.DataReceived += new OpenNETCF.IO.Serial.Port.CommEvent(_openNetCfPort_DataReceived); 
 
                 // OpenNETCF reports failure by returning false. It is turned into an exception
@@ -460,12 +462,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 _openNetCfPort.InputLen = 1;
                 byte[] bytes = _openNetCfPort.Input;
                 if (bytes.Length != 1) _log.Warn("_openNetCfPort.Input returned " + bytes.Length + " bytes instead of expected 1 byte");
-                // An empty read returns 0, which callers cannot tell apart from a received zero
-                // byte.
+                // An empty read times out as SerialPort.ReadByte does, so it is not taken for a
+                // received zero byte.
                 if (bytes.Length > 0)
                     return (int)bytes[0];
                 else
-                    return 0;                
+                    throw new TimeoutException("No byte arrived on " + _portName);
             }
         }
 
@@ -475,9 +477,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 _netPort.Write(buffer, offset, count);
             else
             {
-                // With this backend the whole buffer is handed to the port. offset and count are
-                // not applied.
-                _openNetCfPort.Output = buffer;
+                // This backend writes whole arrays, so the count bytes from offset are copied out.
+                byte[] bytes = new byte[count];
+                System.Array.Copy(buffer, offset, bytes, 0, count);
+                _openNetCfPort.Output = bytes;
             }
         }
 
@@ -492,14 +495,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 object internalSerialStream = typeof(SerialPort).GetField("internalSerialStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_netPort);
 
                 object portHandle = internalSerialStream.GetType().GetField("_handle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(internalSerialStream);
-                                               
+                hFile = ((SafeFileHandle)portHandle).DangerousGetHandle();
             }
             else
             {
                 hFile = _openNetCfPort.PortHandle;
             }
-            // hFile is set only in the OpenNETCF branch. In the SerialPort branch it stays
-            // IntPtr.Zero.
             OpenNETCF.IO.Serial.Port.GetAllSettings(hFile, out currentDcb, out capabilities);
         }
 

@@ -31,9 +31,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
 
         private bool _isTimerTickExecuting = false;
         /// <summary>
-        /// Set when a shutdown pin has fired: Timer_Tick then leaves the timer disarmed until Start.
+        /// Set by Stop or when a shutdown pin has fired: Timer_Tick then leaves the timer disarmed
+        /// until Start.
         /// </summary>
-        private bool _shutDownRead = false;
+        private bool _stopped = false;
         private object _lockIsTimerTickExecuting = new object();
 
 
@@ -122,7 +123,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
         {
             // Starts polling at once and repeats every TimerInterval. After the first tick,
             // Timer_Tick switches the timer to one-shot.
-            _shutDownRead = false;
+            _stopped = false;
             _listenerTimer.Change(0, TimerInterval);
             _log.Info("PinListener Timer Started");
         }
@@ -133,6 +134,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
         public void Stop() 
         {
             // The timer is disposed in Dispose, so calling Change on it afterwards would throw.
+            _stopped = true;
             if (!_disposed)
                 _listenerTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
@@ -154,8 +156,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
             finally
             {
                 // Re-arms as one-shot, so the 300 ms gap counts from the end of this pass rather
-                // than from its start; not after a shutdown pin has fired.
-                if (!_shutDownRead)
+                // than from its start; not after Stop, Dispose or a shutdown pin.
+                if (!_stopped && !_disposed)
                     _listenerTimer.Change(TimerInterval, Timeout.Infinite); //Keep calling Timer_Tick in TimerInterval ms
             }
         }
@@ -208,7 +210,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Pins
                                         // For shutdown pins the timer is disarmed and stays so, and
                                         // the handler runs on this thread, inside the lock, before
                                         // the pass continues.
-                                        _shutDownRead = true;
+                                        _stopped = true;
                                         _listenerTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                         pinData.MethodToCall(pinValue);
                                     }

@@ -191,25 +191,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
 			
 		void RetryStartListening(object notUsed)
 		{
-			try
+			// Under the same lock as StartListening and StopListening, so a retry never runs
+			// between their steps.
+			lock (_lockThis)
 			{
-				// The timer is stopped while the retry runs, so ticks cannot overlap.
-				_restartListeningTimer.Change(Timeout.Infinite, Timeout.Infinite);
+				try
+				{
+					// The timer is stopped while the retry runs, so ticks cannot overlap.
+					_restartListeningTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-				bool retry = false;
+					bool retry = false;
 
-				if (_myState == RfidReaderState.NotListening)
-					retry = StartListeningPrivate("Retrying...");
-				else if (_myState == RfidReaderState.Listening)
-					retry = true;
-				else
-					_log.Warn("EventDrivenRfidReader.RetryStartListening is postponed due to " + _myState);
+					if (_myState == RfidReaderState.NotListening)
+						retry = StartListeningPrivate("Retrying...");
+					else if (_myState == RfidReaderState.Listening)
+						retry = true;
+					else
+						_log.Warn("EventDrivenRfidReader.RetryStartListening is postponed due to " + _myState);
 
-				if (!retry) _restartListeningTimer.Change(RetryIntervalMs, RetryIntervalMs);
-			}
-			catch (Exception ex)
-			{
-				_log.ErrorException("", ex);
+					if (!retry) _restartListeningTimer.Change(RetryIntervalMs, RetryIntervalMs);
+				}
+				catch (Exception ex)
+				{
+					_log.ErrorException("", ex);
+				}
 			}
 		}
 
@@ -525,7 +530,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     if (!portOpen)
                     {
                         var ex = new CannotOpenComPortException("Porta COM2 ni bilo mogoče odpreti.");
-                        OnErrorOccurred(ex);
+                        // Raised directly: listening was stopped above, so OnErrorOccurred would
+                        // only log it.
+                        if (ErrorOccurred != null)
+                            ErrorOccurred(this, new ErrorEventArgs() { Exception = ex });
                         return false;
                     }
 
@@ -563,7 +571,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     if (wasListening) StartListening("Write key to EPROM");
                 }
 
-                if (response == null) return false;
+                if (response == null || response.Length != 6) return false;
                 else return true;
             }
         }

@@ -132,8 +132,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     _port.DiscardInBuffer();
                     _port.DiscardOutBuffer();
 
-                    // The handlers are attached only after a successful Open, and Close never
-                    // detaches them, so each reopen of this object adds another subscription.
+                    // The handlers are attached only after a successful Open, each removed first,
+                    // so a reopen of this object keeps one subscription.
+                    _port.ErrorReceived -= new SerialErrorReceivedEventHandler(_port_ErrorReceived);
+                    _port.PinChanged -= new SerialPinChangedEventHandler(_port_PinChanged);
                     _port.ErrorReceived += new SerialErrorReceivedEventHandler(_port_ErrorReceived);
                     _port.PinChanged += new SerialPinChangedEventHandler(_port_PinChanged);
                 }

@@ -120,6 +120,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
 
                 _port.Open();
                 SerialPortEvents.Watch(_port);
+                _port.ErrorReceived -= new SerialErrorReceivedEventHandler(_port_ErrorReceived);
+                _port.PinChanged -= new SerialPinChangedEventHandler(_port_PinChanged);
                 _port.ErrorReceived += new SerialErrorReceivedEventHandler(_port_ErrorReceived);
                 _port.PinChanged += new SerialPinChangedEventHandler(_port_PinChanged);
                 // Drops bytes left over from before opening so they are not parsed as a reply.
@@ -335,13 +337,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                                     {
                                         // Card bytes may already be waiting. Otherwise the thread
                                         // blocks until Port_DataReceived or a stop sets the
-                                        // handle; the wait has no timeout.
+                                        // handle; the wait has no timeout. Bytes that came before
+                                        // the handler was added are taken by calling it once.
                                         if (_port.BytesToRead == 0)
                                         {
+                                            _enableDataReceived = true;
                                             _port.DataReceived += new SerialDataReceivedEventHandler(Port_DataReceived);
 
                                             Utils.Debug(_log, "_port.DataReceived event handler added");
-                                            _enableDataReceived = true;
+                                            Port_DataReceived(_port, null);
                                             _dataReceivedHandle.WaitOne();
                                             _enableDataReceived = false;
 
