@@ -1,4 +1,4 @@
-namespace Zenvibex.ObraNia.ChargingStation.Examples.Iec15118
+namespace Zenvibex.ObraNia.ChargingStation.Examples.IEC15118
 {
     #region Namespaces
     using System;
