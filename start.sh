@@ -9,10 +9,10 @@ top=$(cd "$(dirname "$0")" && pwd)
 run=$(mkdir -p "${RUN_DIR:-$top/run}" && cd "${RUN_DIR:-$top/run}" && pwd)
 [ -n "$SKIP_BUILD" ] || dotnet build -nologo -v q "$top/Zenvibex.ObraNia.ChargingStation.slnx" >&2
 # The programs are copied anew; the station's files (NANDFlash) only when the run folder has none yet.
-for d in "$top"/004_*/bin/Debug/net48 "$top"/stubs/Devices/bin/Debug/net48 "$top"/examples/*/bin/Debug/net48; do
+for d in "$top"/ServiceStarter/bin/Debug/net48 "$top"/stubs/Devices/bin/Debug/net48 "$top"/examples/*/bin/Debug/net48; do
   if [ -d "$d" ]; then find "$d" -mindepth 1 -maxdepth 1 ! -name NANDFlash -exec cp -r {} "$run"/ \; ; fi
 done
-[ -d "$run/NANDFlash" ] || cp -r "$top"/004_*/NANDFlash "$run"/
+[ -d "$run/NANDFlash" ] || cp -r "$top"/ServiceStarter/NANDFlash "$run"/
 [ -f "$run/libcoredll.so" ] || gcc -shared -fPIC -o "$run/libcoredll.so" "$top/stubs/coredll/coredll.c"
 [ -f "$run/ptyshim.so" ] || gcc -shared -fPIC -o "$run/ptyshim.so" "$top/stubs/ptyshim/ptyshim.c" -ldl
 # The device's built-in drivers key, which every Windows CE image has.

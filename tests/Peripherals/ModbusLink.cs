@@ -55,7 +55,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.Peripherals
             if (!File.Exists(ChStatSettings.FilePath))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ChStatSettings.FilePath));
-                File.Copy(Path.Combine(Directory.GetDirectories(ServiceStarter.StationRun.Top, "004_*")[0], ChStatSettings.FilePath), ChStatSettings.FilePath);
+                File.Copy(Path.Combine(ServiceStarter.StationRun.Top, "ServiceStarter", ChStatSettings.FilePath), ChStatSettings.FilePath);
             }
             Pty = new PtyPair(ChStatSettings.Current.ModbusPort);
             Bus = new ModbusBus(Pty.DeviceEnd, ChStatSettings.Current.IOControllerSlaveNumber);

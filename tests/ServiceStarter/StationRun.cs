@@ -19,7 +19,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Tests.ServiceStarter
         public StationRun()
         {
             Directory.CreateDirectory(Dir);
-            CopyFolder(Directory.GetDirectories(Top, "004_*")[0] + "/NANDFlash", Path.Combine(Dir, "NANDFlash"));
+            CopyFolder(Path.Combine(Top, "ServiceStarter", "NANDFlash"), Path.Combine(Dir, "NANDFlash"));
         }
 
         public string SettingsPath { get { return Path.Combine(Dir, "NANDFlash/Zenvibex/ChargingStationSettings.xml"); } }
