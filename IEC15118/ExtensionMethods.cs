@@ -41,10 +41,9 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             XElement elem = parent.Element(ns + childName);
             if (elem == null) return defaultValue;      //if the child doesnt exist return default val
 
-            string sVal = elem.Value;                   //get the element's value as string
             // Convert.ToBoolean accepts only "True" or "False" in any case; "1" or "0" throws
             // FormatException.
-            return Convert.ToBoolean(sVal);             //convert it to specified datatype
+            return Convert.ToBoolean(elem.Value);       //convert the element's value to specified datatype
         }
 
         public static uint GetUintChild(this XElement parent, XNamespace ns, string childName, uint defaultValue)
@@ -60,10 +59,9 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
                 
             if (elem == null) return defaultValue;      //if the child doesnt exist return default val
 
-            string sVal = elem.Value;                   //get the element's value as string
             // Throws FormatException on non-numeric text and OverflowException on negatives or
             // values above 4294967295.
-            return Convert.ToUInt32(sVal);              //convert it to specified datatype
+            return Convert.ToUInt32(elem.Value);        //convert the element's value to specified datatype
         }
 
         /// <summary>
@@ -75,9 +73,8 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             XElement elem = parent.Element(ns + childName);
             if (elem == null) return defaultValue;      //if the child doesnt exist return default val
 
-            string sVal = elem.Value;                   //get the element's value as string
             // Values outside -128 to 127 throw OverflowException.
-            return Convert.ToSByte(sVal);               //convert it to specified datatype
+            return Convert.ToSByte(elem.Value);         //convert the element's value to specified datatype
         }
 
         public static Int16 GetShortChild(this XElement parent, XNamespace ns, string childName, Int16 defaultValue)
@@ -91,9 +88,8 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
 
             if (elem == null) return defaultValue;      //if the child doesnt exist return default val
 
-            string sVal = elem.Value;                   //get the element's value as string
             // Values outside -32768 to 32767 throw OverflowException.
-            return Convert.ToInt16(sVal);               //convert it to specified datatype
+            return Convert.ToInt16(elem.Value);         //convert the element's value to specified datatype
         }
 
         public static String GetStringChild(this XElement parent, XNamespace ns, string childName, string defaultValue)
@@ -107,8 +103,7 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             // An element that exists but is empty returns an empty string, not the default.
             if (elem == null) return defaultValue;      //if the child doesnt exist return default val
 
-            string sVal = elem.Value;                   
-            return sVal;                                //return value
+            return elem.Value;                          //return value
         }
     }
 }

@@ -39,8 +39,7 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
 
         void HighLevelCommSessionManager_NewSession(object sender, EventArgs e)
         {
-            var session = sender as CommunicationSession;
-            OnNewSession(session);
+            OnNewSession(sender as CommunicationSession);
         }
 
         public class NewSessionEventArgs : EventArgs

@@ -35,8 +35,7 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
         public byte[] Encode(string filePath, string xmlFileToEncode, string exiFileName, string schemaName)
         {
             // The file named by exiFileName must already exist in filePath, or reading it fails.
-            byte[] exi = Utils.ReadFile(Path.Combine(filePath, exiFileName));
-            return exi;
+            return Utils.ReadFile(Path.Combine(filePath, exiFileName));
         }
 
         public string Decode(string filePath, string exiFileToDecode, string xmlFileName, string schemaName)

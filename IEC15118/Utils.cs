@@ -41,10 +41,7 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
 
             // BitConverter yields "0A-FF"; removing dashes gives "0AFF", matching ToByteArray's
             // input.
-            string str = BitConverter.ToString(bytes);
-            var filteredStr = str.Replace("-", "");
-
-            return filteredStr;
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
         /// <summary>
         /// Appends to an existing file rather than overwriting it; returns false and logs on any

@@ -237,27 +237,25 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
         {
             if (evseStatus == null) return null;
 
-            var xmlElement = new XElement(ns + elementName,
+            return new XElement(ns + elementName,
                 new XElement(DataTypes + "PowerSwitchClosed", evseStatus.PowerSwitchClosed),
                 new XElement(DataTypes + "RCD", evseStatus.RCD),
                 new XElement(DataTypes + "NotificationMaxDelay", evseStatus.NotificationMaxDelay),
                 new XElement(DataTypes + "EVSENotification", evseStatus.EVSENotification)
             );
-            return xmlElement;
         }
 
         private static XElement GetXElement(XNamespace ns, string elementName, EVSEChargeParameterType evseChargeParameter)
         {
-            var evseChargePa = evseChargeParameter as AC_EVSEChargeParameterType;
+            var acChargeParameter = evseChargeParameter as AC_EVSEChargeParameterType;
             // A null parameter still yields an empty element, unlike the status and physical value
             // helpers, which drop theirs.
-            var xmlElement = evseChargeParameter == null ? new XElement(ns + elementName)
+            return evseChargeParameter == null ? new XElement(ns + elementName)
 				: new XElement(ns + elementName,            
-                    GetXElement(DataTypes, "AC_EVSEStatus", evseChargePa.AC_EVSEStatus),
-					GetXElement(DataTypes, "EVSEMaxCurrent", evseChargePa.EVSEMaxCurrent),
-					GetXElement(DataTypes, "EVSEMinCurrent", evseChargePa.EVSEMinCurrent),
-					GetXElement(DataTypes, "EVSEMaxVoltage", evseChargePa.EVSEMaxVoltage));
-			return xmlElement;
+                    GetXElement(DataTypes, "AC_EVSEStatus", acChargeParameter.AC_EVSEStatus),
+					GetXElement(DataTypes, "EVSEMaxCurrent", acChargeParameter.EVSEMaxCurrent),
+					GetXElement(DataTypes, "EVSEMinCurrent", acChargeParameter.EVSEMinCurrent),
+					GetXElement(DataTypes, "EVSEMaxVoltage", acChargeParameter.EVSEMaxVoltage));
         }
 
         /// <summary>
@@ -329,11 +327,10 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
             // content.
             if (salesTariffEntries == null) return null;
 
-            var xmlElements = salesTariffEntries.Where(salesTariff => salesTariff != null).Select(salesTariff => new XElement(DataTypes + "SalesTariffEntry",
+            return salesTariffEntries.Where(salesTariff => salesTariff != null).Select(salesTariff => new XElement(DataTypes + "SalesTariffEntry",
                                     GetXElement(DataTypes, "RelativeTimeInterval", salesTariff.Item),
                                     new XElement(DataTypes + "EPriceLevel", salesTariff.EPriceLevel),
                                     GetXElements(salesTariff.ConsumptionCost)));
-            return xmlElements;
         }
 
         private static System.Collections.Generic.IEnumerable<XElement> GetXElements(ConsumptionCostType[] consumptionCosts)
@@ -342,11 +339,10 @@ namespace Zenvibex.ObraNia.ChargingStation.IEC15118
 
             // Null cost entries and a null Cost array are both skipped. A ConsumptionCost then
             // holds only startValue.
-            var xmlElements = consumptionCosts.Where(consumptionCost => consumptionCost != null).Select(consumptionCost => new XElement(DataTypes + "ConsumptionCost",
+            return consumptionCosts.Where(consumptionCost => consumptionCost != null).Select(consumptionCost => new XElement(DataTypes + "ConsumptionCost",
                                     new XElement(DataTypes + "startValue", consumptionCost.startValue),
                                     consumptionCost.Cost == null ? null : consumptionCost.Cost.Where(cost => cost != null)
                                     .Select(cost => GetXElement(DataTypes, "Cost", cost))));
-            return xmlElements;
         }
 
         /// <summary>
