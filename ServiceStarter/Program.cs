@@ -151,8 +151,7 @@ namespace Zenvibex.ObraNia.ChargingStation.ServiceStarter
 
                 try
                 {
-                    RegistryKey rkComm = null;
-                    rkComm = Registry.LocalMachine.OpenSubKey(@"Comm", true);
+                    RegistryKey rkComm = Registry.LocalMachine.OpenSubKey(@"Comm", true);
                     if (rkComm == null)
                         rkComm = Registry.LocalMachine.CreateSubKey(@"Comm");
                     RegistryKey rkFTPD = rkComm.OpenSubKey("FTPD", true);
@@ -215,8 +214,6 @@ namespace Zenvibex.ObraNia.ChargingStation.ServiceStarter
 
         static void Main(string[] args)
         {
-            LanguageRes language = LanguageRes.GetDefaultLanguage();
-
             // When the OS launches this program at startup, the first argument is the launch
             // sequence number. Signalling it lets programs that depend on this one start. It is
             // parsed outside the try, so a non-numeric argument ends the program before anything
@@ -245,18 +242,18 @@ namespace Zenvibex.ObraNia.ChargingStation.ServiceStarter
 
                 // Both failure results halt the station. A successful change skips starting
                 // services and restarts the device from the finally block.
-                Program.SettingsResult settingsResult = UpdateTcpIpSettings(ChStatSettings.Current);
-                if (settingsResult == Program.SettingsResult.ChangeSuccessful)
+                SettingsResult settingsResult = UpdateTcpIpSettings(ChStatSettings.Current);
+                if (settingsResult == SettingsResult.ChangeSuccessful)
                 {
                     Utils.Info(_log, "Spremembe Ethernet nastavitev uspešne. Restart v teku...");
                     LcdHelper.WriteFullScreen("en-GB", "Restart after TCP-IP settings change...");
                     restart = true;
                 }
-                else if (settingsResult == Program.SettingsResult.ChangeFailed)
+                else if (settingsResult == SettingsResult.ChangeFailed)
                 {
                     NonworkingMode();
                 }
-                else if (settingsResult == Program.SettingsResult.ErrorOpeningRegistryKey)
+                else if (settingsResult == SettingsResult.ErrorOpeningRegistryKey)
                 {
                     NonworkingMode();
                 }
@@ -375,9 +372,9 @@ namespace Zenvibex.ObraNia.ChargingStation.ServiceStarter
         /// the merged result. key always names the setting being processed, so the error message
         /// can say where an exception happened.
         /// </summary>
-        private static Program.SettingsResult UpdateTcpIpSettings(ChStatSettings settings)
+        private static SettingsResult UpdateTcpIpSettings(ChStatSettings settings)
         {
-            Program.SettingsResult result = Program.SettingsResult.NoChanges;
+            SettingsResult result = SettingsResult.NoChanges;
             string key = "";
             try
             {
