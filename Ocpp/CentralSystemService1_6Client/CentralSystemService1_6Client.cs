@@ -87,12 +87,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
             System.Collections.Generic.List<System.ServiceModel.Channels.MessageHeader> headers = new System.Collections.Generic.List<System.ServiceModel.Channels.MessageHeader>();
             headers.Add(System.ServiceModel.Channels.MessageHeader.CreateHeader("chargeBoxIdentity", "urn://Ocpp/Cs/2015/10/", chargeBoxIdentity, new MessageHeaderSerializer()));
             
-            System.ServiceModel.Channels.MessageHeader header_From = new Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemServiceClient.AddressMessageHeader("From", WsAddressingNs, _publicChargerAddress, new MessageHeaderSerializer());
-            headers.Add(header_From);
+            headers.Add(new Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemServiceClient.AddressMessageHeader("From", WsAddressingNs, _publicChargerAddress, new MessageHeaderSerializer()));
 
             headers.Add(System.ServiceModel.Channels.MessageHeader.CreateHeader("MessageID", WsAddressingNs, GenerateMessageID(), new MessageHeaderSerializer()));
-            System.ServiceModel.Channels.MessageHeader header_ReplyTo = new Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemServiceClient.AddressMessageHeader("ReplyTo", WsAddressingNs, "http://www.w3.org/2005/08/addressing/anonymous", new MessageHeaderSerializer());
-            headers.Add(header_ReplyTo);
+            headers.Add(new Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemServiceClient.AddressMessageHeader("ReplyTo", WsAddressingNs, "http://www.w3.org/2005/08/addressing/anonymous", new MessageHeaderSerializer()));
             headers.Add(System.ServiceModel.Channels.MessageHeader.CreateHeader("To", WsAddressingNs, RemoteAddress.ToString(), new MessageHeaderSerializer()));
             return headers;
         }
@@ -136,7 +134,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
       
         public void MeterValues(string chargeBoxIdentity, int connectorId, System.Nullable<int> transactionId, MeterValue[] meterValue) {
             MeterValuesRequest req = new MeterValuesRequest(chargeBoxIdentity, connectorId, transactionId, meterValue);
-            MeterValuesResponse resp = MeterValues(req);
+            MeterValues(req);
         }
         
         private BootNotificationResponse BootNotification(BootNotificationRequest request) {
@@ -171,7 +169,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         
         public void StatusNotification(string chargeBoxIdentity, int connectorId, ChargePointStatus status, ChargePointErrorCode errorCode, string info, System.DateTime timestamp, string vendorId, string vendorErrorCode) {
             StatusNotificationRequest req = new StatusNotificationRequest(chargeBoxIdentity, connectorId, status, errorCode, info, timestamp, vendorId, vendorErrorCode);
-            StatusNotificationResponse resp = StatusNotification(req);
+            StatusNotification(req);
         }
         
         private ClearChargingProfileResponse ClearChargingProfile(ClearChargingProfileRequest request) {
@@ -187,8 +185,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         
         public ClearChargingProfileResponse ClearChargingProfile(string chargeBoxIdentity, int id, int connectorId, System.Nullable<ChargingProfilePurposeType> chargingProfilePurpose, System.Nullable<int> stackLevel) {
             ClearChargingProfileRequest req = new ClearChargingProfileRequest(chargeBoxIdentity, id, connectorId, chargingProfilePurpose, stackLevel);
-            ClearChargingProfileResponse resp = ClearChargingProfile(req);
-            return resp;
+            return ClearChargingProfile(req);
         }
         
 
@@ -205,7 +202,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         
         public void FirmwareStatusNotification(string chargeBoxIdentity, FirmwareStatus status) {
             FirmwareStatusNotificationRequest req = new FirmwareStatusNotificationRequest(chargeBoxIdentity, status);
-            FirmwareStatusNotificationResponse resp = FirmwareStatusNotification(req);
+            FirmwareStatusNotification(req);
         }
         
         private DiagnosticsStatusNotificationResponse DiagnosticsStatusNotification(DiagnosticsStatusNotificationRequest request) {
@@ -221,7 +218,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client {
         
         public void DiagnosticsStatusNotification(string chargeBoxIdentity, DiagnosticsStatus status) {
             DiagnosticsStatusNotificationRequest req = new DiagnosticsStatusNotificationRequest(chargeBoxIdentity, status);
-            DiagnosticsStatusNotificationResponse resp = DiagnosticsStatusNotification(req);
+            DiagnosticsStatusNotification(req);
         }
         
         private DataTransferResponse DataTransfer(DataTransferRequest request)         {
