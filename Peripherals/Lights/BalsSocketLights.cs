@@ -44,24 +44,24 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Lights
         /// </summary>
         public void UpdateStatus(ChargingStatusEnum newStatus)
         {
-            LightFlags className = 0; ;
+            LightFlags lights = 0;
             switch (newStatus)
             {
                 case ChargingStatusEnum.Available:
                 case ChargingStatusEnum.Preparing:
                 case ChargingStatusEnum.Finishing:
-                    className = LightFlags.Green;
+                    lights = LightFlags.Green;
                     break;
                 case ChargingStatusEnum.Charging:
                 case ChargingStatusEnum.SuspendedEVSE:
-                    className = LightFlags.Blue;
+                    lights = LightFlags.Blue;
                     break;
                 case ChargingStatusEnum.Reserved:
                 case ChargingStatusEnum.Faulted:
-                    className = LightFlags.Red;
+                    lights = LightFlags.Red;
                     break;
                 default:
-                    className = LightFlags.Green | LightFlags.Red;
+                    lights = LightFlags.Green | LightFlags.Red;
                     _log.Error("BalsSocketLights: Unknown status " + newStatus.ToString());
                     break;
             }
@@ -69,7 +69,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Lights
             try
             {
                 // The flag bits are written straight into the output register, one bit per light.
-                UInt16 value = (UInt16)className;
+                UInt16 value = (UInt16)lights;
                 bool goOn = _modbus.PresetSingleRegister(_slaveAddress, _setterRegister, value);
 
                 if(!goOn)

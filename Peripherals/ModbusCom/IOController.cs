@@ -127,9 +127,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 {
                     configuredString += "Station Type, ";
                     _log.Info("Configuring station type to " + stationType.ToString());
-                    Boolean result_ = _modbus.PresetSingleRegister(_ioSlaveAddress, StationTypeRegister, (UInt16)stationType);
-                    if (result_) _log.Info("Station type configuration: success"); else _log.Info("Station type configuration: failed");
-                    success = (success && result_);
+                    Boolean result = _modbus.PresetSingleRegister(_ioSlaveAddress, StationTypeRegister, (UInt16)stationType);
+                    if (result) _log.Info("Station type configuration: success"); else _log.Info("Station type configuration: failed");
+                    success = (success && result);
                 }
 
                 // Zero means the IEC version is unknown, so the controller's current value is kept
@@ -144,10 +144,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     {
                         configuredString += "Expected IEC hardware version, ";
                         _log.Info("Configuring expected IEC hardware version to {0} (current IO config: {1})", expectedIecHardwareVersion.ToString(), ioConfig.ExpectedIecHardwareVersion.ToString());
-                        Boolean result_ = _modbus.PresetSingleRegister(_ioSlaveAddress, ExpectedIecVersionRegister, (UInt16)expectedIecHardwareVersion);
-                        if (result_) _log.Info("Expected IEC hardware version configuration: success"); else _log.Info("Expected IEC hardware version configuration: failure");
+                        Boolean result = _modbus.PresetSingleRegister(_ioSlaveAddress, ExpectedIecVersionRegister, expectedIecHardwareVersion);
+                        if (result) _log.Info("Expected IEC hardware version configuration: success"); else _log.Info("Expected IEC hardware version configuration: failure");
 
-                        success = (success && result_);
+                        success = (success && result);
                     }
                     else
                     {

@@ -233,36 +233,36 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         private void ComputeCRC(byte[] message, ref byte[] CRC)
         {
             UInt16 crc = 0xFFFF;
-            Byte j, tmp1 = 0xFF, tmp0 = 0xFF;
-            Char tmp;
+            Byte j;
+            Char lsb;
             for (int i = 0; i < message.Length - 2; i++)
             {
                 crc ^= message[i];
                 for (j = 0; j < 8; j++)
                 {
-                    tmp = (Char)(crc & 0x01);
+                    lsb = (Char)(crc & 0x01);
                     crc = (UInt16)((crc >> 1) & 0x7FFF);
-                    if (tmp == 1)
+                    if (lsb == 1)
                         crc ^= 0xA001;
                 }
             }
             // The low byte goes first on the wire, so CRC[0] is the low byte and CRC[1] the high
             // byte; BuildMessage and CheckCRC both rely on this order.
-            CRC[1] = tmp1 = (Byte)((crc >> 8) & 0xFF);
-            CRC[0] = tmp0 = (Byte)(crc & 0xFF);
+            CRC[1] = (Byte)((crc >> 8) & 0xFF);
+            CRC[0] = (Byte)(crc & 0xFF);
         }
 
         /// <summary>
         /// The message must already be 8 bytes long: 6 header bytes and 2 CRC bytes. For function 6
         /// the "registers" field carries the value to write.
         /// </summary>
-        public void BuildMessage(Byte address, Byte type, UInt16 start,
+        public void BuildMessage(Byte address, Byte functionCode, UInt16 start,
             UInt16 registers, ref Byte[] message)
         {
             Byte[] CRC = new Byte[2];
 
             message[0] = address;
-            message[1] = type;
+            message[1] = functionCode;
             message[2] = (Byte)(start >> 8);
             message[3] = (Byte)start;
             message[4] = (Byte)(registers >> 8);
@@ -425,7 +425,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     int j;
                     // The slave address doubles as the index into the stats arrays, which hold 11
                     // entries, so addresses above 10 throw IndexOutOfRangeException here.
-                    int slaveId = (int) message[0];
+                    int slaveId = message[0];
                     values = new Byte[nrOfRegisters * 2];
 
                     if (Port.IsOpen)
@@ -597,7 +597,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
             if (values != null && values.Length > 0)
             {
                 Nullable<Single>[] ret = new Nullable<Single>[values.Length / 4];
-                System.Text.StringBuilder sb = new System.Text.StringBuilder(30);
                 for (int i = 0; i < values.Length / 4; i++)
                 {
                     byte[] floatBytes = new byte[4];
@@ -610,13 +609,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     if (Single.IsNaN(value))
                     {
                         ret[i] = null;
-                        sb.Append("NaN, ");
                     }
                     else
                     {
                         ret[i] = value;
-                        sb.Append(value);
-                        sb.Append(", ");
                     }
                 }
                 return ret;
@@ -630,8 +626,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         public Boolean ReadRegistersSlower(Byte slaveAddress, UInt16 startingRegister, UInt16 nrOfRegisters, out Byte[] values)
         {
             Byte[] message = new Byte[8];
-            Byte[] response = new Byte[5 + 2 * nrOfRegisters];
-            this.BuildMessage(slaveAddress, 3, startingRegister, nrOfRegisters, ref message);
+            this.BuildMessage(slaveAddress, (byte)FunctionCodes.Read_Holding_Registers, startingRegister, nrOfRegisters, ref message);
             return this.ReadRegisters(message, nrOfRegisters, out values);
         }
 
@@ -702,9 +697,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                             Utils.Info(_log, "SendBytes " + BitConverter.ToString(message));
                         }
                        
-                        Byte[] response = new Byte[8];
-                        Boolean pinWatchFailed = false;
-                        
                         try
                         {
                             Write(message, 0, message.Length);
@@ -866,7 +858,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
             Byte[] message = new Byte[8];
             // The version sits in 2 registers at address 10: software major and minor bytes, then
             // hardware major and minor.
-            BuildMessage(slaveAddress, 0x03, 10, 2, ref message); // 2 registers at 0x0a
+            BuildMessage(slaveAddress, (byte)FunctionCodes.Read_Holding_Registers, 10, 2, ref message); // 2 registers at 0x0a
             Byte[] values = new Byte[4];
             Boolean result = false;
             try

@@ -258,17 +258,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
             }
             FakeIecProblems = FakingIecProblemsEnum.NoFaking;
 
-            // initialize _IoOldValue so that no event is sent on station boot
+            // initialize _ioOldReading so that no event is sent on station boot
             DigitalIOParameters ioParameters = ChStatSettings.Current.DigitalIO;
             // At boot the previous input state is set to what the enabled inputs read when idle.
             // This way an input that is normally high does not send a change event on the first
             // tick.
             bool doBeginWithDecreasePowerOn = ioParameters.DecreasePower && !ioParameters.DecreasePowerNormallyOff;
             bool doBeginWithRCDTrippingPower = ioParameters.ProtectionTripping && !ioParameters.ProtectionTrippingNormallyOff;
-            bool doBeginWithParkingOccupiedOccupied = ioParameters.ParkingOccupied && !ioParameters.ParkingOccupiedNormallyOff;
+            bool doBeginWithParkingOccupied = ioParameters.ParkingOccupied && !ioParameters.ParkingOccupiedNormallyOff;
             // 3 sets both input bits 0 and 1, for whichever of the three inputs needs the
             // idle-high start.
-            if (doBeginWithDecreasePowerOn || doBeginWithRCDTrippingPower || doBeginWithParkingOccupiedOccupied) 
+            if (doBeginWithDecreasePowerOn || doBeginWithRCDTrippingPower || doBeginWithParkingOccupied) 
                 this._ioOldReading = 3;
 
         }
@@ -418,8 +418,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         }
         public bool IsCableInStation(int index)
         {
-            bool retValue = _isCableInStation[index];
-            return retValue;
+            return _isCableInStation[index];
         }
         /// <summary>
         /// Reads input bit index from the last IO reading. With normalOff, a set bit means
@@ -428,8 +427,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         public bool IsTripping(int index, bool normalOff)
         {
             byte ioBitMask = (byte)(DigitalIOValues & (1 << index));
-            bool retval = normalOff ? ioBitMask > 0 : ioBitMask == 0;
-            return retval;
+            return normalOff ? ioBitMask > 0 : ioBitMask == 0;
         }
         public void SetRCDAutoreclosure(int index, bool value)
         {
@@ -438,8 +436,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
             byte reading = value ?
                 (byte)(DigitalIOValues | (4 << index)) :
                 (byte)(DigitalIOValues & (~(4 << index)));
-            ushort sendBytes = reading;
-            bool result = _modbus.PresetSingleRegister(ChStatSettings.Current.IOControllerSlaveNumber, 2, sendBytes);
+            bool result = _modbus.PresetSingleRegister(ChStatSettings.Current.IOControllerSlaveNumber, 2, reading);
             if (result == false)
                 _log.Warn("SetRCDAutoreclosure command failed [{0},{1}]", index, value);
         }
@@ -612,7 +609,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
         {
             get
             {
-                // Found once and cached. Firmware whose version item is below 3 reports feedback
+                // Found once and cached. Firmware whose hardware major version is below 3 reports feedback
                 // as one flag bit in the IEC reading. Newer firmware sends a feedback byte per
                 // socket. After three failed reads, or an exception, the one-flag layout is
                 // assumed.
@@ -620,14 +617,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 {
                     try
                     {
-                        byte status, msgType, itemId, valueLength;
+                        byte softwareMajor, softwareMinor, hardwareMajor, hardwareMinor;
                         bool successfulRead = false;
                         for ( int x = 0; x < 3; x++)
                         {
-                            successfulRead = _modbus.GetRawVersionOfSlave(this._IECSlaveAddress, out status, out msgType, out itemId, out valueLength);
+                            successfulRead = _modbus.GetRawVersionOfSlave(this._IECSlaveAddress, out softwareMajor, out softwareMinor, out hardwareMajor, out hardwareMinor);
                             if (successfulRead)
                             {
-                                if (itemId < 3)
+                                if (hardwareMajor < 3)
                                     _isFeedbackRepresentedAsOneFlag = true;
                                 else
                                     _isFeedbackRepresentedAsOneFlag = false;
@@ -649,7 +646,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     }
                     _log.Info("_isFeedbackRepresentedAsOneFlag = " + _isFeedbackRepresentedAsOneFlag);
                 }
-                return _isFeedbackRepresentedAsOneFlag==true? true : false;
+                return _isFeedbackRepresentedAsOneFlag == true;
             }
         }
         public string GetIecVersion()
@@ -694,12 +691,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 int errors = _readStats[i].Errors;
                 if (readings > 0)
                 {
-                    double onedivN = 0.0;
+                    double oneErrorPerNReads = 0.0;
                     // With no errors the ratio is shown as "inf". Example: 500 reads and 2 errors
                     // give 250.000.
                     if (errors > 0)
-                        onedivN = (double)readings / (double)errors;
-                    string line = String.Format("{0}\t{1}\t{2}\t{3}", i, readings, errors, (onedivN == 0.0 ? "inf" : String.Format("{0:0.000}", onedivN)));
+                        oneErrorPerNReads = (double)readings / (double)errors;
+                    string line = String.Format("{0}\t{1}\t{2}\t{3}", i, readings, errors, (oneErrorPerNReads == 0.0 ? "inf" : String.Format("{0:0.000}", oneErrorPerNReads)));
                     line = "<tr align='right'><td>" + line.Replace("\t", "</td><td>") + "</td></tr>";
                     retValue += line;
                 }
@@ -831,7 +828,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     return;
                 }
                 byte[] retValues = new byte[2];
-                byte ioErrors = 0;
+                byte slaveResetFlags = 0;
                 // record last pause (time since last timer tick execution completed) if
                 // it was longer then normal.
                 if (_pauseWatch.IsRunning && _pauseWatch.ElapsedMilliseconds > NormalPauseLimit)
@@ -871,7 +868,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 // gap between two reads, not between two tick starts.
                 _pauseWatch.Reset();
                 _pauseWatch.Start();
-                bool alliedControllerSlaveAsWasReset = false;
+                bool iecControllerWasReset = false;
                 bool allStationIsOnline = false;
                 bool doComplainAboutSlaveResets = false;
                 pathInCode += "B";
@@ -907,15 +904,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     // that reports the IEC flags, which sends this tick into the IEC error branch.
                     // Bit 7 is treated as "back on line" and, after an earlier good reading,
                     // restarts the regained-power watch.
-                    ioErrors = retValues[2];
-                    if (ioErrors != 0)
+                    slaveResetFlags = retValues[2];
+                    if (slaveResetFlags != 0)
                     {
-                        _log.Warn("Slave reset flags: " + Convert.ToString(ioErrors, 2));
+                        _log.Warn("Slave reset flags: " + Convert.ToString(slaveResetFlags, 2));
 
-                        if ((ioErrors & 0x01) == 0x01)
-                            alliedControllerSlaveAsWasReset = true;
+                        if ((slaveResetFlags & 0x01) == 0x01)
+                            iecControllerWasReset = true;
 
-                        if (((ioErrors & 0x80) == 0x80))
+                        if (((slaveResetFlags & 0x80) == 0x80))
                         {
                             allStationIsOnline = true;
                         }
@@ -991,7 +988,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                         iecReading = 0;
                         iecReadingHealth.Readings = 1;
                         iecReadingHealth.Errors = 1;
-                        alliedControllerSlaveAsWasReset = true;
+                        iecControllerWasReset = true;
                         this.FakeIecProblems = FakingIecProblemsEnum.UnstableReading;
                     }
                     else if (this.FakeIecProblems == FakingIecProblemsEnum.UnstableReading)
@@ -1187,7 +1184,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                     if (oCarActualPhases != CarPhasesEnum.Unknown && meterData.LastCarActualPhases != oCarActualPhases)
                                     {
                                         _log.Info("Car Actual Phases on soc{0} changed to {1}", meterData.SocketCode, oCarActualPhases);
-                                        int myIndex = (meterData.SocketCode == "1") ? 0 : 1;
                                         ThreadPool.QueueUserWorkItem(this._SetCurrentForSinglePhaseMethods[i], oCarActualPhases);
                                     }
                                     meterData.LastCarActualPhases = oCarActualPhases;
@@ -1264,7 +1260,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                             // Ratio of measured to allowed current. Example: 19.5
                                             // A against 16 A gives 1.22, which runs both the 120 %
                                             // and the 110 % watches.
-                                            float lastCurrentToCheck = (float)meterData.LastCurrent / (float)maxAllowedCurrent;
+                                            float lastCurrentToCheck = (float)meterData.LastCurrent / maxAllowedCurrent;
                                             string errorMessage = "";
                                             string errorMessageTemplate = "Current was more than {0} percent over the allowed maximum ({1}) for {2:0}s. Will stop charging.";
                                             bool shouldSendError = false;
@@ -1376,7 +1372,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                     // A frame with no successful IEC read, a controller error or a reported slave
                     // reset puts the IEC state into BadReadings. The exception is a frame that
                     // reports zero IEC reads, which changes neither the counter nor the state.
-                    if (iecReadingHealth.NoSuccessfulReadings || isIoControllerError || alliedControllerSlaveAsWasReset)
+                    if (iecReadingHealth.NoSuccessfulReadings || isIoControllerError || iecControllerWasReset)
                     {
                         //////
                         // IEC reading error
@@ -1526,7 +1522,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
 
                                 for (int i = 0; i < IECNumberOfBits; i++)
                                 {
-                                    Int32 flag = (Int32)(0x0001) << i;
+                                    Int32 flag = 0x0001 << i;
                                     // Only registered flags are handled. In firmware that sends a
                                     // feedback byte per socket, the feedback bit is skipped here
                                     // and handled from the feedback array below.
@@ -1566,7 +1562,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                 }
 
                                 // then, update old value
-                                _iecReadingStatus.OldReading = (short)iecReading;
+                                _iecReadingStatus.OldReading = iecReading;
 
                                 // abort here if state changed
                                 if ( _myState != ModbusListenerStateEnum.Started)
@@ -1624,21 +1620,21 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                     // Only the low three bits of the feedback byte are compared
                                     // and passed on, so a change in the other bits updates the
                                     // stored byte only when the low bits also differ.
-                                    int feedbackBits5678 = iecFeedbackArray[i] & 0x7;
-                                    int feedbackBits9101112 = _iecReadingStatus.OldFeedbackArray[i] & 0x7;
+                                    int newFeedbackBits = iecFeedbackArray[i] & 0x7;
+                                    int oldFeedbackBits = _iecReadingStatus.OldFeedbackArray[i] & 0x7;
                                     MeterManagerData meterData = this._meterMgrList[i];
                                     if (meterData == null)
                                         _log.Error("meterData for chargingSpotIndex {0} is null!", i);
-                                    if (feedbackBits5678 != feedbackBits9101112)
+                                    if (newFeedbackBits != oldFeedbackBits)
                                     {
-                                        meterData.SocketControllerStates.SetFeedbackState((byte)feedbackBits5678, IOReadingWatch);
+                                        meterData.SocketControllerStates.SetFeedbackState((byte)newFeedbackBits, IOReadingWatch);
                                         pathInCode += "H" + i;
                                         try
                                         {
                                             // The feedback callback is the one registered as
                                             // IECFlagType.Feedback (3) for this socket, at index 3
                                             // or 11.
-                                            int methodIndex = 3 + (i * 8);
+                                            int methodIndex = (int)IECFlagType.Feedback + (i * 8);
                                             if (methodIndex >= this._IECFlagList.Length)
                                                 _log.Error("methodIndex >= _IECFlagList.Length (methodIndex={0}, _IECFlagList.Length={1}", methodIndex, _IECFlagList.Length);
                                             else
@@ -1647,7 +1643,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                                 {
                                                     pathInCode += "i";
                                                     toCall[toCallNum] = this._IECFlagList[methodIndex].MethodToCall;
-                                                    toCallArgs[toCallNum] = (byte)feedbackBits5678;
+                                                    toCallArgs[toCallNum] = (byte)newFeedbackBits;
                                                     toCallNum++;
                                                     pathInCode += "I";
                                                 }
@@ -1714,8 +1710,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                                         localNewReading = iecReading >> 8;
                                         localOldReading = this._iecReadingStatus.OldReadingForIecReconnect >> 8;
                                     }
-                                    string beforeReset = Convert.ToString((long)localOldReading, 2).PadLeft((int)8, '0');
-                                    string afterReset = Convert.ToString((long)localNewReading, 2).PadLeft((int)8, '0');
+                                    string beforeReset = Convert.ToString(localOldReading, 2).PadLeft(8, '0');
+                                    string afterReset = Convert.ToString(localNewReading, 2).PadLeft(8, '0');
                                     _log.Debug(
                                         "Soc {0} beforeReset: {1} afterReset: {2}",
                                         i + 1, beforeReset, afterReset);

@@ -465,7 +465,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom
                 // An empty read times out as SerialPort.ReadByte does, so it is not taken for a
                 // received zero byte.
                 if (bytes.Length > 0)
-                    return (int)bytes[0];
+                    return bytes[0];
                 else
                     throw new TimeoutException("No byte arrived on " + _portName);
             }
