@@ -296,7 +296,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 					if (! temp.HasValue)
 						result[i] = null;
 					else
-						result[i] = (float)temp.Value;
+						result[i] = temp.Value;
 				}
 			}
 

@@ -124,8 +124,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 
         public float?[] ReadVoltageThreePhase(TaskPriority priority)
         {
-            var retval = new float?[] { 230, 230, 230 };
-            return retval;
+            return new float?[] { 230, 230, 230 };
         }
         public float? ReadCurrent(TaskPriority priority, bool forceNewRead, float? ownUsage, int? ownUsagePhase)
         {
@@ -293,8 +292,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
             int minute = currentTime.Minute;
             int modulo = minute % 15;
             var offset = new TimeSpan(0, modulo, currentTime.Second).Add(new TimeSpan(currentTime.Ticks % TimeSpan.TicksPerSecond));
-            var startOfLastInterval = currentTime.Subtract(offset);
-            return startOfLastInterval;
+            return currentTime.Subtract(offset);
         }
 
         float? _lastCurrentPowerValue = null;

@@ -126,7 +126,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
         public DateTime GetStartOfLoadProfileIntervalUTC(DateTime referenceTime)
         {
             //Izračunam kolikšna je razlika med začetkom aktivnega obdobja in trenunkim časom
-            int minut = (int)referenceTime.Minute;
+            int minut = referenceTime.Minute;
             // For example, 10:37:20 gives 7 minutes and 20 seconds, so the interval starts at
             // 10:30:00. Milliseconds are kept.
             int razlikaMinut = minut % 15;

@@ -48,13 +48,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                 // 1B    1B               2B                 2B                      2B
                 // 0x01  0x03/0x04/0x10   0x0000 - 0xFFFF    0x0001 - 0x007D         YY YY
                 //Read Voltage/Current
-                _modbus.BuildMessage(_slaveNumber, 4, 0x100E, 6, ref _modbusReadingMessageCurrent);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 0x100E, 6, ref _modbusReadingMessageCurrent);
                 //Read Power
-                _modbus.BuildMessage(_slaveNumber, 4, 0x1026, 2, ref _modbusReadingMessagePower);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 0x1026, 2, ref _modbusReadingMessagePower);
                 //Read total consumption
-                _modbus.BuildMessage(_slaveNumber, 4, 0x1106, 2, ref _modbusReadingMessageMeterValue);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 0x1106, 2, ref _modbusReadingMessageMeterValue);
                 //Read Voltage
-                _modbus.BuildMessage(_slaveNumber, 4, 0x1000, 6, ref _modbusReadingMessageVoltageThreePhase);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 0x1000, 6, ref _modbusReadingMessageVoltageThreePhase);
 
                 IsInWorkingOrder = true;
 
@@ -186,7 +186,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                     bytesLittleEndian[1] = values[idx + 2];
                     bytesLittleEndian[0] = values[idx + 3];
 
-                    tmpValues[i/4] = BitConverter.ToSingle(bytesLittleEndian, 0); ;
+                    tmpValues[i/4] = BitConverter.ToSingle(bytesLittleEndian, 0);
                 }
                 return tmpValues;
             }

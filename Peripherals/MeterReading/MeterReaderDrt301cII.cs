@@ -49,11 +49,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                 // 1B    1B               2B                 2B                      2B
                 // 0x01  0x03/0x04/0x10   0x0000 - 0xFFFF    0x0001 - 0x007D         YY YY
                 //Read Voltage/Current
-                _modbus.BuildMessage(_slaveNumber, 4, 80, 6, ref _modbusReadingMessageCurrent);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 80, 6, ref _modbusReadingMessageCurrent);
                 //Read Power
-                _modbus.BuildMessage(_slaveNumber, 4, 150, 2, ref _modbusReadingMessagePower); 
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 150, 2, ref _modbusReadingMessagePower); 
                 //Read total consumption
-                _modbus.BuildMessage(_slaveNumber, 4, 1560, 2, ref _modbusReadingMessageMeterValue);
+                _modbus.BuildMessage(_slaveNumber, ModbusCom.Modbus.MBFUNC_READ_INPUT_REGISTERS, 1560, 2, ref _modbusReadingMessageMeterValue);
 
                 IsInWorkingOrder = true;
 
@@ -168,7 +168,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                     bytesLittleEndian[1] = values[i * 4 + 2];
                     bytesLittleEndian[0] = values[i * 4 + 3];
 
-                    tmpValues[i] = BitConverter.ToSingle(bytesLittleEndian, 0); ;
+                    tmpValues[i] = BitConverter.ToSingle(bytesLittleEndian, 0);
                 }
                 return tmpValues;
             }

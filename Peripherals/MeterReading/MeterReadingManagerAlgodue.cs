@@ -138,11 +138,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 				float c2 = toReturn[1].HasValue ? toReturn[1].Value : -1f;
 				float c3 = toReturn[2].HasValue ? toReturn[2].Value : -1f;
 
-				float? sum = c1;
-				if (c2 > sum)
-					sum = c2;
-				if (c3 > sum)
-					sum = c3;
+				float? maxCurrent = c1;
+				if (c2 > maxCurrent)
+					maxCurrent = c2;
+				if (c3 > maxCurrent)
+					maxCurrent = c3;
 
 
 				/*
@@ -162,10 +162,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 				// below.
 				this._lastSuccessfulMeterRead.Start();
 
-				if (sum < 0)
+				if (maxCurrent < 0)
 					return null; //something went wrong
 
-				return sum;
+				return maxCurrent;
 
 			}
 

@@ -81,8 +81,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
         /// </summary>
         public Single?[] ReadVoltageThreePhase(TaskPriority priority)
         {
-            Single?[] ret = new Single?[3] { 230, 230, 230 };
-            return ret;
+            return new Single?[3] { 230, 230, 230 };
         }
 
         /// <summary>
@@ -242,12 +241,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                 DateTime? time_value = this.LoadProfileWorker.EnergyActiveTimestamp;
                 if (!time_value.HasValue) return new DateTime(1, 1, 1);
 
-                DateTime utcTime = time_value.Value;
+                DateTime localTime = time_value.Value;
 
                 if (time_value.Value.Kind == DateTimeKind.Utc)
-                    utcTime = time_value.Value.ToLocalTime();
+                    localTime = time_value.Value.ToLocalTime();
 
-                return utcTime;
+                return localTime;
 
             }
         }

@@ -41,8 +41,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
         public float?[] ReadVoltageThreePhase(TaskPriority priority)
         {
             // Voltage is not read from the meter; every call returns a nominal 230 on each phase.
-            var retval = new float?[] { 230, 230, 230 };
-            return retval;
+            return new float?[] { 230, 230, 230 };
         }
 
         TimeSpan _maxValueAge = new TimeSpan(0, 0, 30);
@@ -74,7 +73,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                             // Own usage is clamped so a phase never goes negative, e.g. 0.4 A read
                             // with 0.5 A own usage gives 0, not -0.1.
                             if (data[ownUsageIndex] >= ownUsage)
-                                data[ownUsageIndex] = (float?)(data[ownUsageIndex] - ownUsage);
+                                data[ownUsageIndex] = data[ownUsageIndex] - ownUsage;
                             else
                                 data[ownUsageIndex] = 0;
                         }

@@ -122,8 +122,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                     while ((task = GetNextTask()) != null)
                     {
                         //Prepare task parameters
-                        int[] scalers = null;
-                        int[] sizes = null;
+                        int[] classIds = null;
+                        int[] attributeIds = null;
                         string[] instances = null;
                         // Raw readings are divided by this value after the read, for example a raw
                         // 12345 with divider 1000 gives 12.345.
@@ -132,33 +132,33 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                         switch (task.Type)
                         {
                             case MeterReadTaskType.ReadMeterValue:
-                                scalers = new[] { 3 };
-                                instances = new[] { "1-1:1.8.0" };
-                                sizes = new[] { 2 };
+                                classIds = new[] { DlmsMeterReader.MeterValueClassId };
+                                instances = new[] { DlmsMeterReader.MeterValueInstanceId };
+                                attributeIds = new[] { DlmsMeterReader.MeterValueAttributeId };
                                 divider = 1000;
                                 break;
                             case MeterReadTaskType.ReadEnergyActive:
-                                scalers = new[] { 5 };
-                                instances = new[] { "1-1:1.4.0" };
-                                sizes = new[] { 3 };          //Size of 3 bytes = 24bits in DLMS Unsigned type
+                                classIds = new[] { DlmsMeterReader.EnergyActiveClassId };
+                                instances = new[] { DlmsMeterReader.EnergyActiveInstanceId };
+                                attributeIds = new[] { DlmsMeterReader.EnergyActiveAttributeId };
                                 divider = 1000;
                                 break;
                             case MeterReadTaskType.ReadCurrentPower:
-                                scalers = new[] { 3 };
-                                instances = new[] { "1-0:16.7.0" };
-                                sizes = new[] { 2 };
+                                classIds = new[] { DlmsMeterReader.CurrentPowerClassId };
+                                instances = new[] { DlmsMeterReader.CurrentPowerInstanceId };
+                                attributeIds = new[] { DlmsMeterReader.CurrentPowerAttributeId };
                                 divider = 1000;
                                 break;
                             case MeterReadTaskType.ReadCurrentOnePhase:
-                                scalers = new[] { 3 };
-                                instances = new[] { "1-0:31.7.0" };
-                                sizes = new[] { 2 };
+                                classIds = new[] { DlmsMeterReader.Current1ClassId };
+                                instances = new[] { DlmsMeterReader.Current1InstanceId };
+                                attributeIds = new[] { DlmsMeterReader.Current1AttributeId };
                                 divider = 100;
                                 break;
                             case MeterReadTaskType.ReadCurrentThreePhases:
-                                scalers = new[] { 3, 3, 3 };
-                                instances = new[] { "1-0:31.7.0", "1-0:51.7.0", "1-0:71.7.0" };
-                                sizes = new[] { 2, 2, 2 };
+                                classIds = new[] { DlmsMeterReader.Current1ClassId, DlmsMeterReader.Current2ClassId, DlmsMeterReader.Current3ClassId };
+                                instances = new[] { DlmsMeterReader.Current1InstanceId, DlmsMeterReader.Current2InstanceId, DlmsMeterReader.Current3InstanceId };
+                                attributeIds = new[] { DlmsMeterReader.Current1AttributeId, DlmsMeterReader.Current2AttributeId, DlmsMeterReader.Current3AttributeId };
                                 divider = 100;
                                 break;
                             // An unknown type leaves the arrays null, so no read is made and the
@@ -169,14 +169,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                         }
 
                         //Call reading method
-                        if (scalers != null && instances != null && sizes != null)
+                        if (classIds != null && instances != null && attributeIds != null)
                         {
                             try
                             {
                                 // Three tries per read. On an exception Results keeps its earlier
                                 // value, which is the single-null array set in the MeterReadTask
                                 // constructor.
-                                task.Results = _meter.TryReadingValue(scalers, instances, sizes, 3);
+                                task.Results = _meter.TryReadingValue(classIds, instances, attributeIds, 3);
                             }
                             catch (Exception ex)
                             {
@@ -185,30 +185,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                         }
 
                         //Undo modification to get actual values
-                        StringBuilder _sb = new StringBuilder();
+                        StringBuilder sb = new StringBuilder();
                         if (task.Results != null)
                         {
-                            _sb.Append("[ ");
+                            sb.Append("[ ");
                             for (int i = 0; i < task.Results.Length; i++)
                             {
                                 if (task.Results[i] == null)
                                 {
-                                    _sb.Append("null, ");
+                                    sb.Append("null, ");
                                     continue;
                                 }
                                 // Dividing a float? by an int keeps null as null, but nulls are
                                 // skipped above so that they show up in the log text.
                                 task.Results[i] = task.Results[i] / divider;
-                                _sb.Append(task.Results[i].Value + ", ");
+                                sb.Append(task.Results[i].Value + ", ");
                             }
-                            _sb.Append("]");
+                            sb.Append("]");
                         }
                         else
                         {
-                            _sb.Append("null");
+                            sb.Append("null");
                         }
 
-                        _log.Debug("Completed task {0}. Results: {1}", task.Type, _sb);
+                        _log.Debug("Completed task {0}. Results: {1}", task.Type, sb);
 
 
 

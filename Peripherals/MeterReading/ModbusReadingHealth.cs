@@ -27,8 +27,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
             }
         }
 
-        public bool NoSuccessfulReadings => (Readings == 0 || Errors >= Readings) ? true : false;
-        public bool AllErrors => (Readings != 0 && Errors >= Readings) ? true : false;
-        public bool AtLeastOneSuccessfulReading => (Readings > 0 && Errors < Readings) ? true : false;
+        public bool NoSuccessfulReadings => (Readings == 0 || Errors >= Readings);
+        public bool AllErrors => (Readings != 0 && Errors >= Readings);
+        public bool AtLeastOneSuccessfulReading => (Readings > 0 && Errors < Readings);
     }
 }

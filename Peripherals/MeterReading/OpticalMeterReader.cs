@@ -104,8 +104,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                     // 1B    1B               2B                 2B                      2B
                     // 0x01  0x03/0x04/0x10   0x0000 - 0xFFFF    0x0001 - 0x007D         YY YY
                     //"Basic reading mode" start reg = 0x0065=101
-                    _modbus.BuildMessage(_slaveNumber, 3, 101, _totalNumberOfRegisters, ref _modbusReadingMessageFull);
-                    _modbus.BuildMessage(_slaveNumber, 3, 101, _numberOfRegistersForShortReading, ref _modbusReadingMessageShort);
+                    _modbus.BuildMessage(_slaveNumber, (byte)ModbusCom.Modbus.FunctionCodes.Read_Holding_Registers, 101, _totalNumberOfRegisters, ref _modbusReadingMessageFull);
+                    _modbus.BuildMessage(_slaveNumber, (byte)ModbusCom.Modbus.FunctionCodes.Read_Holding_Registers, 101, _numberOfRegistersForShortReading, ref _modbusReadingMessageShort);
 
 
                     IsInWorkingOrder = true;
@@ -164,9 +164,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 
                 if (read)
                 {
-                    // numberOfReadings is not used. The length of the result comes from the number
-                    // of bytes returned.
-                    int numberOfReadings = numberOfRegisters / 2;
                     readings = BytesToSingles(values);
 
                     if (_detailedMeterLogging)
@@ -208,7 +205,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
                     bytesLittleEndian[2] = values[i * 4 + 2];
                     bytesLittleEndian[3] = values[i * 4 + 3];
 
-                    tmpValues[i] = BitConverter.ToSingle(bytesLittleEndian, 0); ;
+                    tmpValues[i] = BitConverter.ToSingle(bytesLittleEndian, 0);
                 }
                 return tmpValues;
             }

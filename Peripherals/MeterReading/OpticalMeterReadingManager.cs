@@ -222,15 +222,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 		/// </summary>
 		public float?[] ReadVoltageThreePhase(TaskPriority priority)
 		{
-			float?[] result =
+			return
 				new float?[3]
 				{
 					230,
 					230,
 					230
 				};
-
-			return result;
 		}
 
 		/// <summary>
@@ -247,8 +245,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 				result = this._meter.TryReadingValues(3, true);
 
 				// The check needs index 2 to exist, so at least three values are required.
-				int valuesToGet = this._current3Idx;
-				if (result != null && result.Length > valuesToGet)
+				if (result != null && result.Length > this._current3Idx)
 				{
 					this._lastSuccessfulMeterRead.Reset();
 					this._lastSuccessfulMeterRead.Start();
@@ -264,11 +261,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 					// The problem is that the model numbers (A3C, A3A, A3F) did not enable charging at
 					// max current when all phases are used. By returning the max value 
 					// of the phases, we don't get that problem.
-					float? sum = c1;
-					if (c2 > sum)
-						sum = c2;
-					if (c3 > sum)
-						sum = c3;
+					float? maxCurrent = c1;
+					if (c2 > maxCurrent)
+						maxCurrent = c2;
+					if (c3 > maxCurrent)
+						maxCurrent = c3;
 
 					/*
 					EVSE-459 Bug with Spot charging from Solar panel
@@ -280,11 +277,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 
 					Now we return just the max current of all phases. 
 					*/
-					if (sum < 0)
+					if (maxCurrent < 0)
 						return null; //Something went wrong
 
 
-					return sum;
+					return maxCurrent;
 				}
 
 				this._lastFailedMeterRead.Reset();
@@ -427,8 +424,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading
 			int min = now.Minute;
 			int remainder = min % 15;
 			TimeSpan amountToSubtract = new TimeSpan(0, remainder, now.Second).Add(new TimeSpan(now.Ticks % TimeSpan.TicksPerSecond));
-			DateTime startOfInterval = now.Subtract(amountToSubtract);
-			return startOfInterval;
+			return now.Subtract(amountToSubtract);
 		}
 
 		// ReadCurrentPower called in:

@@ -457,9 +457,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                 if (response == null || response.Length != 6) readOK = false;
                 else
                 {
-                    byte[] petrolFileReadingFirstFourBytesCommand = { 0xFF, 0x00, 0x02, 0x86, 0x01, 0x89 };
+                    byte[] petrolFileReadingFirstSixteenBytesCommand = { 0xFF, 0x00, 0x02, 0x86, 0x01, 0x89 };
 
-                    byte[] responsePart = _rfidPort.SendMessage(petrolFileReadingFirstFourBytesCommand);
+                    byte[] responsePart = _rfidPort.SendMessage(petrolFileReadingFirstSixteenBytesCommand);
                     if (responsePart == null || responsePart.Length != 22) readOK = false;
                     else
                     {
@@ -493,8 +493,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                 _petrolReadingTime.Stop();
                 Console.WriteLine("Reading time: " + _petrolReadingTime.ElapsedMilliseconds);
 
-                string cardNumber = System.Text.Encoding.ASCII.GetString(cardNumberBytes, 0, cardNumberBytes.Length);
-                return cardNumber;
+                return System.Text.Encoding.ASCII.GetString(cardNumberBytes, 0, cardNumberBytes.Length);
             }
             else return "";
         }
@@ -544,19 +543,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     writeKeyToEpromMessage[4] = sector;
                     writeKeyToEpromMessage[5] = authenticationCode;
 
-                    byte[] fullMessage = writeKeyToEpromMessage;
-
                     // The key must be exactly 6 bytes. It fills bytes 6 to 11, and the last byte
                     // takes the CRC of the message.
                     if (key == null || key.Length != 6) return false;
 
-                    Array.Copy(key, 0, fullMessage, 6, 6);
-                    fullMessage[fullMessage.Length - 1] = _rfidPort.GetCRC(fullMessage);
+                    Array.Copy(key, 0, writeKeyToEpromMessage, 6, 6);
+                    writeKeyToEpromMessage[writeKeyToEpromMessage.Length - 1] = _rfidPort.GetCRC(writeKeyToEpromMessage);
 
-                    response = _rfidPort.SendMessage(fullMessage);
+                    response = _rfidPort.SendMessage(writeKeyToEpromMessage);
                     // if fail try once more
                     if (response == null || response.Length != 6)
-                        response = _rfidPort.SendMessage(fullMessage);
+                        response = _rfidPort.SendMessage(writeKeyToEpromMessage);
 
                 }
                 catch (Exception ex)

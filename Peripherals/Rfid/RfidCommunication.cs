@@ -373,9 +373,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
 
                 try
                 {
-                    Stopwatch watch = new Stopwatch();
-                    watch.Start();
-
                     byte[] head = new byte[3];
                     int readBytes = 0;
                     bool isRead = GetResponse(ref head, ref readBytes);
@@ -388,8 +385,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     // The third header byte is the payload length; the whole frame is that plus
                     // four, and the sum is a byte, so it wraps. For example 0x05 gives 9 bytes: 3
                     // of header and 6 more.
-                    byte bytes = (byte)(head[2] + 4);
-                    byte[] payload = new byte[bytes - 3];
+                    byte totalLength = (byte)(head[2] + 4);
+                    byte[] payload = new byte[totalLength - 3];
                     int payloadBytesRead = 0;
                     isRead = GetResponse(ref payload, ref payloadBytesRead);
 
@@ -399,7 +396,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                         return null;
                     }
 
-                    msg = new byte[bytes];
+                    msg = new byte[totalLength];
                     Array.Copy(head, msg, 3);
                     Array.Copy(payload, 0, msg, 3, payloadBytesRead);
 

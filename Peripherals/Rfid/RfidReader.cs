@@ -371,21 +371,21 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                                             try
                                             {
                                                 // The card frame has the same layout, so it is
-                                                // buffer2[2] + 4 bytes long.
-                                                byte[] buffer2 = ReadFirstThreeBytes("After Port_DataReceived");
+                                                // header[2] + 4 bytes long.
+                                                byte[] header = ReadFirstThreeBytes("After Port_DataReceived");
 
-                                                byte totalLength = (byte)(buffer2[2] + 4);
+                                                byte totalLength = (byte)(header[2] + 4);
 
-                                                byte[] buffer3 = new byte[totalLength];
+                                                byte[] frame = new byte[totalLength];
 
-                                                Array.Copy(buffer2, buffer3, 3);
+                                                Array.Copy(header, frame, 3);
 
                                                 for (int j = 3; j < totalLength; j++)
                                                 {
-                                                    buffer3[j] = (byte)_port.ReadByte();
+                                                    frame[j] = (byte)_port.ReadByte();
                                                 }
 
-                                                Utils.Info(_log, "Everything read: " + BitConverter.ToString(buffer3));
+                                                Utils.Info(_log, "Everything read: " + BitConverter.ToString(frame));
 
                                                 if (totalLength < 7)
                                                 {
@@ -403,10 +403,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                                                     byte[] uid_or_content = new byte[totalLength - 6];
                                                     for (int j = 0; j < uid_or_content.Length; j++)
                                                     {
-                                                        uid_or_content[j] = buffer3[5 + j];
+                                                        uid_or_content[j] = frame[5 + j];
                                                     }
 
-                                                    string s2 = BitConverter.ToString(uid_or_content);
+                                                    string uid = BitConverter.ToString(uid_or_content);
 
                                                     // The number read from the card is appended after
                                                     // "|". If that read fails, the part after "|" is
@@ -415,12 +415,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                                                     {
                                                         _petrolReadingTime.Reset();
                                                         _petrolReadingTime.Start();
-                                                        string pc2 = ReadPetrolCardNumber();
-                                                        cardData = s2 + "|" + pc2;
+                                                        string petrolCardNumber = ReadPetrolCardNumber();
+                                                        cardData = uid + "|" + petrolCardNumber;
                                                     }
                                                     else
                                                     {
-                                                        cardData = s2;
+                                                        cardData = uid;
                                                     }
 
                                                 }
@@ -668,8 +668,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid
                     }
                 }
 
-                string PetrolSerialNumberStr = Encoding.ASCII.GetString(SerialNumber, 0, stringLength);
-                return PetrolSerialNumberStr;
+                return Encoding.ASCII.GetString(SerialNumber, 0, stringLength);
             }
             else
                 return "";
